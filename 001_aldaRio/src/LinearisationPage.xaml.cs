@@ -1,0 +1,290 @@
+using TalleZa;
+using aldaRio.Views;
+using Microsoft.Extensions.Logging;
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Input;
+
+namespace aldaRio;
+
+/// <summary>
+/// Interaktionslogik für LinearisationPage.xaml
+/// </summary>
+public partial class LinearisationPage : Page, IChannelBasedPage
+{
+
+    private EvneRexAPI _evneRexAPI;
+
+    private List<Setting>? _linearisationTables;
+
+
+    private ObservableCollection<Setting> _settings;
+
+    private readonly bool _inHouse = false;
+
+    private bool _haveSettingsChanged = false;
+    private bool _havsLinearisationDataChanged;
+
+    /// <summary>
+    /// Order matters: channel must be set before loading tables, and InitializeComponent must run
+    /// before PopulateTable touches parentGrid.
+    /// </summary>
+    public LinearisationPage(EvneRexAPI evneRexAPI, ElectronicsChannel channel = ElectronicsChannel.Channel1)
+    {
+        _evneRexAPI = evneRexAPI;
+        this.channel = channel;
+        InitializeComponent();
+        // A load error is ignored here, and PopulateTable then still runs with whatever tables
+        // were returned.
+        LoadLinearisationTables(out API_Error e);
+
+        PopulateTable();
+        SetUpButtonBindings();
+        _evneRexAPI.HaveSettingsChangedEvent += RefreshLinearisationTable;
+
+        LoggerService.LogMessage(LogLevel.Information, "Release mode");
+        _evneRexAPI.HaveSettingsChangedEvent += _evneRexAPI_HaveSettingsChangedEvent;
+        this.Loaded += LinearisationPage_Loaded;
+    }
+
+    /// <summary>
+    /// A settings change only sets a flag; reloading waits until the page is shown again, and each
+    /// reload inserts another table into the grid at index 0.
+    /// </summary>
+    private void LinearisationPage_Loaded(object sender, RoutedEventArgs e)
+    {
+
+        if (_haveSettingsChanged)
+        {
+            LoadLinearisationTables(out API_Error e2);
+            PopulateTable();
+            _haveSettingsChanged = false;
+            // Called even when e2 is Success.
+            Utilities.DisplayErrorMessage(e2);
+        }
+    }
+
+    #region Setting Loading
+    /// <summary>
+    /// Load the linearisation tables from the instrument
+    /// </summary>
+    private bool LoadLinearisationTables(out API_Error error)
+    {
+        TalleZa.ValidationResult validationResult = EvneRexAPI_ErrorHandler.Check([_evneRexAPI != null],
+            [API_Error.APIWasNull], out error);
+
+        if (!validationResult.IsValid)
+        {
+            return false;
+        }
+        
+
+        _linearisationTables = _evneRexAPI.GetLinearisationTables(out error, channel);
+
+        _settings = Utilities.ConvertSettingsListToSettingsObservable(_linearisationTables, true);
+
+        return error == API_Error.Success;
+
+    }
+
+    private bool PopulateTable()
+    {
+        SettingsTable dataGrid = new SettingsTable();
+        
+
+        dataGrid.SettingsListDataGrid.Style = (Style)FindResource("SettingsListDataGrid");
+        foreach (var column in dataGrid.SettingsListDataGrid.Columns) {
+
+            column.CellStyle = (Style)FindResource("SettingsListDataGridCell");
+            if (column.Header != null && column.Header.ToString() == "Select") 
+            {
+                column.Visibility = Visibility.Hidden;
+            }
+            
+        }
+
+        parentGrid.Children.Insert(0, dataGrid);
+        foreach (var item in _linearisationTables)
+        {
+            // Multi-value lists are shown as single lists; this changes _linearisationTables after
+            // _settings was built from it.
+            if (item.SettingCardinality == SettingCardinality.MultipleList)
+            {
+                item.SettingCardinality = SettingCardinality.SingleList;
+            }
+           
+        }
+        dataGrid.SettingsListDataGrid.ItemsSource = _settings;
+        
+        return true;
+    }
+
+    #endregion
+    private ICommand _updateCommand {  get; set; }
+    public ICommand UpdateCommand
+    {
+        get
+        {
+            if(_updateCommand == null)
+            {
+                _updateCommand = new RelayCommand(param => this.CommitUpdate());
+            }
+            return _updateCommand;
+        }
+       
+    }
+
+    private ICommand _loadCommand { get; set; }
+    public ICommand LoadCommand
+    {
+        get
+        {
+            if (_loadCommand == null)
+            {
+                _loadCommand = new RelayCommand(param => this.ShowLoadDialog());
+            }
+            return _loadCommand;
+        }
+
+    }
+    public ElectronicsChannel channel { get; set; }
+    /// <summary>
+    /// Commits an update operation asynchronously.
+    /// </summary>
+    public async void CommitUpdate()
+    {
+        List<Setting> settings = new List<Setting>();
+        Setting combinedSetting = null;
+        for (int i = _settings.Count - 1; i >= 0; i--)
+        {
+            Setting setting = _settings[i];
+
+            // Setting is part of multi list and already have a combinedSetting
+            if (setting.Name == "" && combinedSetting != null)
+            {
+                // An unnamed row whose Index is greater than the first-met index throws
+                // IndexOutOfRangeException.
+                combinedSetting.Values[setting.Index] = setting.Values[0];
+                continue;
+            }
+
+            // Setting is part of multi list and haven't got a combinedSetting yet
+            if (setting.Name == "" && combinedSetting == null)
+            {
+                combinedSetting = setting;
+                // Array size comes from the first row met in reverse, i.e. the highest index;
+                // three value rows with indices 2 and 1 plus the named row give a length of 3.
+                combinedSetting.Values = new object[setting.Index + 1];
+                combinedSetting.Values[setting.Index] = setting.SelectedItem;
+
+                combinedSetting.SettingCardinality = SettingCardinality.MultipleValues;
+                continue;
+            }
+
+            // Setting is part of of multi list and needs to be combined
+            if (setting.Name != "" && combinedSetting != null)
+            {
+
+                combinedSetting.Name = setting.Name;
+
+                combinedSetting.Values[0] = setting.Values[0];
+
+                settings.Add(combinedSetting);
+                combinedSetting = null;
+                continue;
+            }
+            settings.Add(setting);
+        }
+        // Restores original order, since rows were added while iterating backwards.
+        settings.Reverse();
+        _evneRexAPI.UpdateLinearisation(settings, out API_Error error);
+
+        if(error != API_Error.Success)
+        {
+            Utilities.DisplayErrorMessage(error);
+            return;
+        }
+
+
+
+        // Sending runs off the UI thread; the result is not used further.
+        bool sent = await Task.Run(() => _evneRexAPI.SendJson() == API_Error.Success);
+    }
+
+    private void ShowLoadDialog()
+    {
+
+        OpenFileDialog openFileDialog = new OpenFileDialog();
+        openFileDialog.DefaultExt = ".json";
+        openFileDialog.Filter = "Json documents (.json)|*.json";
+        if (openFileDialog.ShowDialog() == true)
+        {
+            string jsonString = File.ReadAllText(openFileDialog.FileName);
+
+            // An empty parse result counts as failure and leaves the current tables untouched.
+            List<Setting> settingsList = _evneRexAPI.ParseJsonStringToSettingsList(jsonString, "Linearisation__h_", out API_Error error, channel);
+            if (settingsList.Count < 1)
+            {
+                Utilities.DisplayErrorMessage(error);
+                return;
+            }
+            _linearisationTables = settingsList;
+        }
+        // Runs even when the dialog is cancelled, rebuilding the grid from the current tables.
+        _settings.Clear();
+        foreach (var cell in Utilities.ConvertSettingsListToSettingsObservable(_linearisationTables, true))
+        {
+            if (cell.SettingCardinality == SettingCardinality.MultipleList)
+            {
+                cell.SettingCardinality = SettingCardinality.SingleList;
+            }
+            _settings.Add(cell);
+            
+        }
+        
+    }
+
+    /// <summary>
+    /// Bindings are set in code against this page, clearing any existing command binding first so
+    /// it is not bound twice.
+    /// </summary>
+    private void SetUpButtonBindings()
+    {
+        BindingOperations.ClearBinding(UpdateButton, Button.CommandProperty);
+        Binding tSettCommitButtonCommand = new Binding("UpdateCommand") { Source = this };
+        UpdateButton.SetBinding(Button.CommandProperty, tSettCommitButtonCommand);
+
+        BindingOperations.ClearBinding(LoadFromDiskButton, Button.CommandProperty);
+        Binding tLoadButtonCommand = new Binding("LoadCommand") { Source = this };
+        LoadFromDiskButton.SetBinding(Button.CommandProperty, tLoadButtonCommand);
+    }
+
+    /// <summary>
+    /// Uncaching the page forces it to be rebuilt or reloaded on next navigation.
+    /// </summary>
+    private void _evneRexAPI_HaveSettingsChangedEvent(object sender, EventArgs e)
+    {
+        _haveSettingsChanged = true;
+        Utilities.UncachePage(this);
+
+
+    }
+
+    /// <summary>
+    /// Also subscribed to the settings changed event; the flag it sets is not read anywhere on this
+    /// page.
+    /// </summary>
+    private void RefreshLinearisationTable(object sender, EventArgs e)
+    {
+        _havsLinearisationDataChanged = true;
+        Utilities.UncachePage(this);
+    }
+}

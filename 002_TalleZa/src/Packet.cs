@@ -1,0 +1,19 @@
+namespace TalleZa;
+
+/// <summary>
+/// One streamed reading: raw bytes plus a time delta, which starts at 0.
+/// </summary>
+public struct Packet
+{
+    public byte[] content;
+    public uint deltaTime;
+
+    /// <summary>
+    /// Default size is 11 bytes per packet.
+    /// </summary>
+    public Packet(int size = 11)
+    {
+        deltaTime = 0;
+        content = new byte[size];
+    }
+}
