@@ -251,9 +251,9 @@ public class EvneRexAPI
         );
         if (!requestResult)
         {
-            // A remaining-byte count of -1 or less marks a timeout; anything else with a failed
-            // ACK is treated as wrong bytes.
-            error = remainingBytes <= -1 ? API_Error.TIMEOUT : API_Error.WRONG_BYTES;
+            // A remaining-byte count of -1 or less marks a timeout (BAD_COMMUNICATION); anything
+            // else with a failed ACK is treated as wrong bytes.
+            error = remainingBytes <= -1 ? API_Error.BAD_COMMUNICATION : API_Error.WRONG_BYTES;
             return false;
         }
 
@@ -725,6 +725,11 @@ public class EvneRexAPI
     public Dictionary<string, StreamingDataPacket> GetStreamingDictionary(out API_Error error)
     {
         return _genericCommunicationFunctions.GetStreamingoDictionary(out error);
+    }
+
+    public int GetNumberOfChannels()
+    {
+        return _genericCommunicationFunctions.GetNumberOfChannels();
     }
 
     public string GetJsonElementByPropertyName(String propertyName)

@@ -29,10 +29,10 @@ public static class EvneRexAPI_ErrorHandler
         {
             if (!predicates[x])
             {
-                // Predicates beyond the length of the error array fall back to UNKNOWN_ERROR, e.g.
-                // three predicates and two errors, a false third gives UNKNOWN_ERROR.
+                // Predicates beyond the length of the error array fall back to DEFAULT, e.g.
+                // three predicates and two errors, a false third gives DEFAULT.
                 API_Error error =
-                    x < potentialErrors.Length ? potentialErrors[x] : API_Error.UNKNOWN_ERROR;
+                    x < potentialErrors.Length ? potentialErrors[x] : API_Error.DEFAULT;
                 result.AddError(error);
             }
         }

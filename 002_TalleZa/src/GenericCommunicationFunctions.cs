@@ -505,7 +505,7 @@ namespace TalleZa
             }
             // Length is sent as two little-endian bytes, so payloads above 65535 bytes lose their
             // high bits; for example 300 becomes 0x2C, 0x01.
-            byte[] packetHeader = {(byte)OPCode.JSON,(byte)(bytes.Length & 0xFF),(byte)((bytes.Length >> 8) & 0xFF)};
+            byte[] packetHeader = {(byte)OPCode.SEND_JSON,(byte)(bytes.Length & 0xFF),(byte)((bytes.Length >> 8) & 0xFF)};
             byte[] finalPacket = packetHeader.Concat(bytes).ToArray();
 
             bool transmissionSucces =  SendData(finalPacket, out error);
@@ -671,6 +671,14 @@ namespace TalleZa
         public Dictionary<string, StreamingDataPacket> GetStreamingoDictionary(out API_Error error)
         {
             return _jsonManager.GetStreamingDictionary(out error);
+        }
+        /// <summary>
+        /// Number of channels in the device description
+        /// </summary>
+        /// <returns></returns>
+        public int GetNumberOfChannels()
+        {
+            return _jsonManager.GetNumberOfChannels();
         }
         /// <summary>
         /// Get commands dictionary

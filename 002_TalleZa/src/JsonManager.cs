@@ -366,6 +366,16 @@ namespace TalleZa
         }
 
         /// <summary>
+        /// The number of channels: one root "Settings" section each ("Settings", "Settings__ch..."),
+        /// 0 before a description is read.
+        /// </summary>
+        /// <returns></returns>
+        public int GetNumberOfChannels()
+        {
+            return _root?.Count(entry => entry.Key.StartsWith("Settings")) ?? 0;
+        }
+
+        /// <summary>
         /// Checks if the internally stored json object can stream.
         /// </summary>
         /// <returns></returns>

@@ -8,7 +8,7 @@ namespace TalleZa
     public static class LoggerService
     {
         private static readonly ILoggerFactory LoggerFactory;
-        private static readonly ILogger Logger;
+        private static readonly Microsoft.Extensions.Logging.ILogger Logger;
         private static List<string> errorMessages = new List<string>();
 
         /// <summary>

@@ -68,7 +68,7 @@ namespace TalleZa
                                                                             () => {
                                                                                     return _genericCommunicationFunctions.SendOPcode(OPCode.KEEP_ALIVE, out API_Error keepAliveError);
                                                                                 }, 3000)
-                                                                            }, new API_Error[] { API_Error.BAD_COMMUNICATION }, invert: false);
+                                                                            }, new API_Error[] { API_Error.BAD_COMMUNICATION });
 
             if (!ConnectionCheck.IsValid)
             {
@@ -77,12 +77,12 @@ namespace TalleZa
                 return false;
             }
 
-            else if (EvneRexAPI_ErrorHandler.Check(new bool[] { _genericCommunicationFunctions.WaitForNBytes(3, out error) }, new API_Error[] { API_Error.NO_BYTES }, invert: false).IsValid)
+            else if (EvneRexAPI_ErrorHandler.Check(new bool[] { _genericCommunicationFunctions.WaitForNBytes(3, out error) }, new API_Error[] { API_Error.NO_BYTES }).IsValid)
             {
                 byte[] resultBytes = _genericCommunicationFunctions.ReadNBytes(3, out error);
 
                 // A reply shorter than 3 bytes fails here before resultBytes[0] is read.
-                var byteCheck = EvneRexAPI_ErrorHandler.Check(new bool[] { resultBytes.Length > 2 }, new API_Error[] { API_Error.NO_BYTES }, invert: false);
+                var byteCheck = EvneRexAPI_ErrorHandler.Check(new bool[] { resultBytes.Length > 2 }, new API_Error[] { API_Error.NO_BYTES });
                 if (!byteCheck.IsValid)
                 {
                     return false;
@@ -103,7 +103,7 @@ namespace TalleZa
             }
 
             //* INIT 
-            var InitCheck = EvneRexAPI_ErrorHandler.Check(new bool[] { _genericCommunicationFunctions.SendOPcode(OPCode.INIT, out error) }, new API_Error[] { API_Error.WRONG_BYTES }, invert: false);
+            var InitCheck = EvneRexAPI_ErrorHandler.Check(new bool[] { _genericCommunicationFunctions.SendOPcode(OPCode.INIT, out error) }, new API_Error[] { API_Error.WRONG_BYTES });
 
             if (!InitCheck.IsValid)
             {
@@ -270,7 +270,7 @@ namespace TalleZa
         {
             // CLOSE is only sent when the port is open. The port is closed either way, and the
             // result of the close decides the return value.
-            var PortCheck = EvneRexAPI_ErrorHandler.Check(new bool[] { _genericCommunicationFunctions.IsPortOpen() }, new API_Error[] { API_Error.PORT_CLOSED }, invert: false);
+            var PortCheck = EvneRexAPI_ErrorHandler.Check(new bool[] { _genericCommunicationFunctions.IsPortOpen() }, new API_Error[] { API_Error.PORT_CLOSED });
 
             if (PortCheck.IsValid)
             {
@@ -290,7 +290,7 @@ namespace TalleZa
         {
 
             // Fails without reopening when the port is already open.
-            var PortCheck = EvneRexAPI_ErrorHandler.Check(new bool[] { !_genericCommunicationFunctions.IsPortOpen() }, new API_Error[] { API_Error.PORT_CLOSED }, out error, invert: false);
+            var PortCheck = EvneRexAPI_ErrorHandler.Check(new bool[] { !_genericCommunicationFunctions.IsPortOpen() }, new API_Error[] { API_Error.PORT_CLOSED }, out error);
 
             if (!PortCheck.IsValid || error != API_Error.NO_ERROR) return false;
 
