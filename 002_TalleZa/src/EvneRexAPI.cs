@@ -251,9 +251,10 @@ public class EvneRexAPI
         );
         if (!requestResult)
         {
-            // A remaining-byte count of -1 or less marks a timeout (BAD_COMMUNICATION); anything
-            // else with a failed ACK is treated as wrong bytes.
-            error = remainingBytes <= -1 ? API_Error.BAD_COMMUNICATION : API_Error.WRONG_BYTES;
+            // A denial stays REQUEST_DENIED; a remaining-byte count of -1 or less marks a timeout
+            // (BAD_COMMUNICATION); anything else with a failed ACK is treated as wrong bytes.
+            error = sendFailure == API_Error.REQUEST_DENIED ? sendFailure
+                : remainingBytes <= -1 ? API_Error.BAD_COMMUNICATION : API_Error.WRONG_BYTES;
             return false;
         }
 
@@ -379,6 +380,12 @@ public class EvneRexAPI
         if (v.IsValid && remainingBytes > 0)
         {
             response = _genericCommunicationFunctions.ReadJSON(remainingBytes, out error);
+        }
+        if (response)
+        {
+            // The JSON read back is the device's settings now, as after a command.
+            HaveSettingsChangedEvent(this, EventArgs.Empty);
+            HaveSettingsChanged = true;
         }
 
         StartKeepAlive();
