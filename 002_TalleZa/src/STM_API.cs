@@ -112,11 +112,17 @@ namespace TalleZa
             }
 
             /* ACK SREC */
-            var AckCheck = EvneRexAPI_ErrorHandler.Check(new bool[] { _genericCommunicationFunctions.WaitForACK(out _, out error) }, new API_Error[] { API_Error.BAD_COMMUNICATION });
+            var AckCheck = EvneRexAPI_ErrorHandler.Check(new bool[] { _genericCommunicationFunctions.WaitForACK(out int jsonLength, out error) }, new API_Error[] { API_Error.BAD_COMMUNICATION });
 
             if (!AckCheck.IsValid)
             {
                 error = AckCheck.Errors.FirstOrDefault(API_Error.DEFAULT);
+                return false;
+            }
+
+            // The device description follows when the acknowledgement announces its length.
+            if (jsonLength > 0 && !_genericCommunicationFunctions.ReadJSON(jsonLength, out error))
+            {
                 return false;
             }
 
@@ -389,7 +395,7 @@ namespace TalleZa
         public bool SendCommand(string command, out API_Error error)
         {
             var InputCheck = EvneRexAPI_ErrorHandler.Check(new bool[] { _genericCommunicationFunctions.IsPortOpen(), (command != "") },
-                        new API_Error[] { API_Error.EMPTY_PARAMETER, API_Error.PORT_CLOSED }, out error);
+                        new API_Error[] { API_Error.PORT_CLOSED, API_Error.EMPTY_PARAMETER }, out error);
 
             if (InputCheck.IsValid)
             {
