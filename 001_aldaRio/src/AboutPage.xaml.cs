@@ -13,10 +13,8 @@ using System.Windows.Interop;
 using System.IO.Ports;
 using System.Runtime.InteropServices.ComTypes;
 using WindowsCredentialManagerAPI;
-using WindowsCredentialManagerAPI.Models;
 using TalleZa;
 using aldaRio.Properties;
-using eddyPlotting.Database;
 
 
 namespace aldaRio

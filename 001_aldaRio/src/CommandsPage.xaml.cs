@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using aldaRio.Resources.UserControls;
 using System.Collections;
 using System.Windows.Threading;
 using Pen = System.Windows.Media.Pen;
@@ -47,7 +46,7 @@ namespace aldaRio
             Action blockUI,
             Action unblockUI,
             bool debug,
-            ElectronicsChannel channel = ElectronicsChannel.LeftHand)
+            ElectronicsChannel channel = ElectronicsChannel.Channel1)
         {
 
             LoggerService.LogMessage(Microsoft.Extensions.Logging.LogLevel.Information, "Release mode");
@@ -60,8 +59,8 @@ namespace aldaRio
             loadingCanvas.Visibility = Visibility.Collapsed;
 
             _evneRexAPI = evnerexAPI;
-            _commands = _evneRexAPI.GetCommands(out error, channel);
-            if (error != API_Error.OK)
+            _commands = _evneRexAPI.GetCommands(out error);
+            if (error != API_Error.NO_ERROR)
             {
                 Utilities.DisplayErrorMessage(error);
             }
@@ -70,7 +69,7 @@ namespace aldaRio
             this.unblockUI = unblockUI;
             SetUpCommandButtons();
 
-            if (error != API_Error.OK)
+            if (error != API_Error.NO_ERROR)
             {
                 Utilities.DisplayErrorMessage(error);
             }
@@ -88,7 +87,7 @@ namespace aldaRio
                 var postfixes = _evneRexAPI.ParsePostfixes(command.Key, out error);
                 // Commands tagged InternalUse get no button unless _inHouse is set; each one
                 // skipped raises the offset applied to every later button's index.
-                if (!postfixes.Contains(SettingTag.InternalUse) || _inHouse)
+                if (!postfixes.Contains(SettingTag.Hidden) || _inHouse)
                 {
                     Button button = CreateButtonForCommand(command, indexOffset);
                     Grid grid = CreateGridForButton(button);
@@ -175,9 +174,9 @@ namespace aldaRio
             }
 
             bool sent = false;
-            // SendCommand runs on a worker thread so the UI keeps animating; only API_Error.OK
+            // SendCommand runs on a worker thread so the UI keeps animating; only API_Error.NO_ERROR
             // counts as success.
-            await Task.Run(() => sent = _evneRexAPI.SendCommand(value) == API_Error.OK);
+            await Task.Run(() => sent = _evneRexAPI.SendCommand(value, out error));
 
             Dispatcher.Invoke(() =>
             {

@@ -21,10 +21,13 @@ namespace aldaRio {
         private readonly DateTimeAxis _customAxis;
         public ObservableCollection<ISeries> Series { get; set; }
         public Axis[] XAxes { get; set; }
+        public Axis[] YAxes { get; set; } = { new Axis() };
         public bool IsReading { get; set; } = false;
 
         private readonly Random _random = new();
         private ObservableCollection<DateTimePoint> _values = new();
+        private int _maxPoints = 250;
+        private int _lineThickness;
         public object Sync { get; } = new();
 
         public DataPlottingViewModel() {
@@ -69,30 +72,23 @@ namespace aldaRio {
                     }
 
                     ICollection<ObservablePoint> measuredValues = Series[0].Values as ICollection<ObservablePoint>;
-                    // A packet time whose millisecond part is exactly zero is replaced by the
-                    // current local time.
-                    var timestamp = (packet.deltatime.Millisecond > 0) ? packet.deltatime : DateTime.Now;
+                    // The axis counts seconds back from now, so a point is placed at the time it
+                    // arrives; the device time in deltatime is on another clock.
+                    var timestamp = DateTime.Now;
 
-                     // Check if the type is bool
-                    if (packet.t == typeof(bool)) {
-                        // Try parsing the string back into a boolean
-                        if (bool.TryParse(((char)(byte)packet.value).ToString(), out bool decision)) {
-                            _values.Add(new DateTimePoint(timestamp, (double)packet.value));
-                        }
-                    } else {
-                        // For numbers, use the InvariantCulture ToDouble method
-                        double converted = 0;
-                        // Check if it's a numeric type to use standard conversion
-                        if (packet.value is IConvertible convertible) {
-                            // Values that are not IConvertible are plotted as 0; the invariant
-                            // culture makes string values parse the same in every locale.
-                            converted = convertible.ToDouble(System.Globalization.CultureInfo.InvariantCulture);
-                        }
-                        _values.Add(new DateTimePoint(timestamp, converted));
+                    // The page writes every value as a float, a bool as 0 or 1; use the
+                    // InvariantCulture ToDouble method
+                    double converted = 0;
+                    // Check if it's a numeric type to use standard conversion
+                    if (packet.value is IConvertible convertible) {
+                        // Values that are not IConvertible are plotted as 0; the invariant
+                        // culture makes string values parse the same in every locale.
+                        converted = convertible.ToDouble(System.Globalization.CultureInfo.InvariantCulture);
                     }
-                    
-                    // Remove old values if the count exceeds 250.
-                    if (_values.Count > 250) _values.RemoveAt(0);
+                    _values.Add(new DateTimePoint(timestamp, converted));
+
+                    // Remove old values if the count exceeds the window (250 unless set).
+                    while (_values.Count > _maxPoints) _values.RemoveAt(0);
 
                     // Update the separators on the custom axis.
                     _customAxis.CustomSeparators = GetSeparators();
@@ -101,6 +97,29 @@ namespace aldaRio {
                 } // Unlock
             }
 
+        }
+
+        /// <summary>
+        /// Fixes the Y axis between min and max; a null limit is left to the chart.
+        /// </summary>
+        public void SwitchYAxisScale(double? min, double? max) {
+            YAxes[0].MinLimit = min;
+            YAxes[0].MaxLimit = max;
+        }
+
+        /// <summary>
+        /// Sets how many points the X axis shows.
+        /// </summary>
+        public void SwitchXAxisScale(double points) {
+            _maxPoints = (int)points;
+        }
+
+        public int LineThickness {
+            get => _lineThickness;
+            set {
+                _lineThickness = value;
+                ((LineSeries<DateTimePoint>)Series[0]).Stroke = new SolidColorPaint(SKColors.DodgerBlue, value);
+            }
         }
 
         public void ClearSeries() {

@@ -38,7 +38,7 @@ namespace aldaRio
         {
             Dictionary<string, string> infoDictionary = _evneRexAPI.GetInfoDictionary(out API_Error error);
 
-            if (error != API_Error.Success)
+            if (error != API_Error.NO_ERROR)
             {
                 Utilities.DisplayErrorMessage(error);
                 return;

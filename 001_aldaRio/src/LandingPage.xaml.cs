@@ -18,6 +18,7 @@ namespace aldaRio
         public LandingPage()
         {
             InitializeComponent();
+            CheckForNewVersionAvailable();
         }
 
 

@@ -79,7 +79,7 @@ public partial class LinearisationPage : Page, IChannelBasedPage
     private bool LoadLinearisationTables(out API_Error error)
     {
         TalleZa.ValidationResult validationResult = EvneRexAPI_ErrorHandler.Check([_evneRexAPI != null],
-            [API_Error.APIWasNull], out error);
+            [API_Error.OBJECT_NULL], out error);
 
         if (!validationResult.IsValid)
         {
@@ -87,11 +87,11 @@ public partial class LinearisationPage : Page, IChannelBasedPage
         }
         
 
-        _linearisationTables = _evneRexAPI.GetLinearisationTables(out error, channel);
+        _linearisationTables = _evneRexAPI.GetLinearisationTables(out error);
 
         _settings = Utilities.ConvertSettingsListToSettingsObservable(_linearisationTables, true);
 
-        return error == API_Error.Success;
+        return error == API_Error.NO_ERROR;
 
     }
 
@@ -112,16 +112,6 @@ public partial class LinearisationPage : Page, IChannelBasedPage
         }
 
         parentGrid.Children.Insert(0, dataGrid);
-        foreach (var item in _linearisationTables)
-        {
-            // Multi-value lists are shown as single lists; this changes _linearisationTables after
-            // _settings was built from it.
-            if (item.SettingCardinality == SettingCardinality.MultipleList)
-            {
-                item.SettingCardinality = SettingCardinality.SingleList;
-            }
-           
-        }
         dataGrid.SettingsListDataGrid.ItemsSource = _settings;
         
         return true;
@@ -185,7 +175,7 @@ public partial class LinearisationPage : Page, IChannelBasedPage
                 combinedSetting.Values = new object[setting.Index + 1];
                 combinedSetting.Values[setting.Index] = setting.SelectedItem;
 
-                combinedSetting.SettingCardinality = SettingCardinality.MultipleValues;
+                combinedSetting.SettingCardinality = SettingCardinality.Array;
                 continue;
             }
 
@@ -207,7 +197,7 @@ public partial class LinearisationPage : Page, IChannelBasedPage
         settings.Reverse();
         _evneRexAPI.UpdateLinearisation(settings, out API_Error error);
 
-        if(error != API_Error.Success)
+        if(error != API_Error.NO_ERROR)
         {
             Utilities.DisplayErrorMessage(error);
             return;
@@ -216,7 +206,7 @@ public partial class LinearisationPage : Page, IChannelBasedPage
 
 
         // Sending runs off the UI thread; the result is not used further.
-        bool sent = await Task.Run(() => _evneRexAPI.SendJson() == API_Error.Success);
+        bool sent = await Task.Run(() => _evneRexAPI.SendJson(out error));
     }
 
     private void ShowLoadDialog()
@@ -230,7 +220,7 @@ public partial class LinearisationPage : Page, IChannelBasedPage
             string jsonString = File.ReadAllText(openFileDialog.FileName);
 
             // An empty parse result counts as failure and leaves the current tables untouched.
-            List<Setting> settingsList = _evneRexAPI.ParseJsonStringToSettingsList(jsonString, "Linearisation__h_", out API_Error error, channel);
+            List<Setting> settingsList = _evneRexAPI.ParseJsonStringToSettingsList(jsonString, "Linearisation__h_", out API_Error error);
             if (settingsList.Count < 1)
             {
                 Utilities.DisplayErrorMessage(error);
@@ -242,10 +232,6 @@ public partial class LinearisationPage : Page, IChannelBasedPage
         _settings.Clear();
         foreach (var cell in Utilities.ConvertSettingsListToSettingsObservable(_linearisationTables, true))
         {
-            if (cell.SettingCardinality == SettingCardinality.MultipleList)
-            {
-                cell.SettingCardinality = SettingCardinality.SingleList;
-            }
             _settings.Add(cell);
             
         }

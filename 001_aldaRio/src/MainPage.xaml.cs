@@ -82,11 +82,11 @@ namespace aldaRio
         #region Connection Logic
         private async void Connect()
         {
-            API_Error error = API_Error.None;
+            API_Error error = API_Error.NO_ERROR;
             // SelectedItem must not be null here. CanConnect only enables the button when an index
             // is selected.
             string port = _debug ? "DEBUG" : Utilities.ParsePort(COMPortSelector.SelectedItem.ToString());
-            _evneRexAPI = new EvneRexAPI(port, _channel, 8, false, _debug ? TransportProtocol.DEBUG : TransportProtocol.USBCDC, CommunicationProtocol.VERSION_1);
+            _evneRexAPI = new EvneRexAPI(port, _channel, 8, _debug);
 
             _evneRexAPI.ConnectionDead += OnConnectionDied;
             ChangeUIOnConnectionAttempt();
@@ -97,7 +97,7 @@ namespace aldaRio
                 // The port scan timer stops so that the periodic refresh cannot clear or change
                 // the port list while the connect is running.
                 _availableSerialPortsTimer.Stop();
-                _connected = _evneRexAPI.Connect(true, ref error);
+                _connected = _evneRexAPI.Connect(true, out error);
             });
 
             // After the await, execution may not be back on the UI thread, so UI work goes through
@@ -114,7 +114,8 @@ namespace aldaRio
                     ChangeUIOnConnectionFailed();
                     // A failed connect still closes the port so the next attempt can open it
                     // again.
-                    Utilities.DisplayErrorMessage(_evneRexAPI.ClosePort(DisconnectReason.CONNECTION_FAILED));
+                    _evneRexAPI.ClosePort(DisconnectReason.ManualDisconnect, out error);
+                    Utilities.DisplayErrorMessage(error);
                     DisplayConnectionFailedMessageBox();
                     LoggerService.LogError("Connection to the hardware failed");
                 }
@@ -123,13 +124,13 @@ namespace aldaRio
 
         private async void Disconnect(DisconnectReason disconnectReason)
         {
-            API_Error error = API_Error.None;
+            API_Error error = API_Error.NO_ERROR;
             // Checks that the API exists. Without a prior Connect there is nothing to disconnect.
             var result = EvneRexAPI_ErrorHandler.Check(
-                new[] { _evneRexAPI != null }, new[] { API_Error.API_NOT_INITIALIZED }, ref error);
+                new[] { _evneRexAPI != null }, new[] { API_Error.OBJECT_NULL }, out error);
             if (result.IsValid && _connected)
             {
-                if(disconnectReason == DisconnectReason.CONNECTION_DIED)
+                if(disconnectReason == DisconnectReason.ConnectionLost)
                 {
                     // The flag is cleared before anything else because calling Disconnect on a
                     // link that is already gone would hang. The later checks then take the cleanup
@@ -139,14 +140,14 @@ namespace aldaRio
                 {
                     // Disconnect returns true on success, so _connected ends up false when the
                     // device let go.
-                    await Task.Run(() => _connected = !_evneRexAPI.Disconnect());
+                    await Task.Run(() => _connected = !_evneRexAPI.Disconnect(out error));
                 }
 
                 Dispatcher.Invoke(() =>
                 {
                     // A user disconnect that the device did not confirm keeps the UI in the
                     // connected state.
-                    if (_connected && disconnectReason != DisconnectReason.CONNECTION_DIED)
+                    if (_connected && disconnectReason != DisconnectReason.ConnectionLost)
                     {
                         LoggerService.LogError("Disconnect unsuccesfull");
                         return;
@@ -158,9 +159,9 @@ namespace aldaRio
                         _evneRexAPI.ConnectionDead -= OnConnectionDied;
                         // The port is closed off the UI thread so that a slow close does not
                         // freeze the window.
-                        Task.Run(() => _evneRexAPI!.ClosePort(disconnectReason));
+                        Task.Run(() => _evneRexAPI!.ClosePort(disconnectReason, out _));
                         ChangeUIOnDisconnect();
-                        if (disconnectReason == DisconnectReason.CONNECTION_DIED)
+                        if (disconnectReason == DisconnectReason.ConnectionLost)
                         {
                             ShowKeepAlivePopup();
                         }
@@ -174,7 +175,7 @@ namespace aldaRio
         {
             // This is raised by the API and may come from a thread other than the UI thread.
             // Disconnect marshals its UI work through the Dispatcher.
-            Disconnect(DisconnectReason.CONNECTION_DIED);
+            Disconnect(DisconnectReason.ConnectionLost);
             LoggerService.LogError("Connection died");
         }
         #endregion
@@ -255,7 +256,7 @@ namespace aldaRio
             {
                 var blockUICallback = new Action(() => BlockUI());
                 var unblockUICallback = new Action(() => UnblockUI());
-                var disconnectCallback = new Action(() => Disconnect(DisconnectReason.USER_INITIATED));
+                var disconnectCallback = new Action(() => Disconnect(DisconnectReason.ManualDisconnect));
 
                 switch (currportPage)
                 {
@@ -409,7 +410,7 @@ namespace aldaRio
             {
                 if (_disconnectCommand == null)
                 {
-                    _disconnectCommand = new RelayCommand(param => Disconnect(DisconnectReason.USER_INITIATED));
+                    _disconnectCommand = new RelayCommand(param => Disconnect(DisconnectReason.ManualDisconnect));
                 }
                 return _disconnectCommand;
             }
@@ -431,16 +432,16 @@ namespace aldaRio
         }
         private void OnClose()
         { 
-            var result = EvneRexAPI_ErrorHandler.Check(new[] { _evneRexAPI != null }, new[] { API_Error.API_NOT_INITIALIZED });
+            var result = EvneRexAPI_ErrorHandler.Check(new[] { _evneRexAPI != null }, new[] { API_Error.OBJECT_NULL });
             // Disconnect is used when the link is up or the port is open. The else branch is
             // reached only when neither is true, so ClosePort never runs from here.
             if (result.IsValid && (_connected || _evneRexAPI.IsPortOpen()))
             {
-                _evneRexAPI.Disconnect();
+                _evneRexAPI.Disconnect(out _);
             }
             else if (result.IsValid && _evneRexAPI.IsPortOpen())
             {
-                _evneRexAPI.ClosePort(DisconnectReason.USER_INITIATED);
+                _evneRexAPI.ClosePort(DisconnectReason.ManualDisconnect, out _);
             }
 
            LoggerService.LogMessage(LogLevel.Information, "Hardware was disconnecte and port was closed. Terminating program");

@@ -42,7 +42,7 @@ namespace aldaRio
         private API_Error error;
         private Storyboard _loadingAnimation;
 
-        public SettingsPage(EvneRexAPI evnerexAPI, Action blockUI, Action unblockUI, ElectronicsChannel channel = ElectronicsChannel.ch1)
+        public SettingsPage(EvneRexAPI evnerexAPI, Action blockUI, Action unblockUI, ElectronicsChannel channel = ElectronicsChannel.Channel1)
         {
             this.channel = channel;
 
@@ -54,13 +54,13 @@ namespace aldaRio
             // The API state is reset before reading, so the page starts from the last committed
             // settings.
             _evneRexAPI.ResetSettings(out error);
-            if (error != API_Error.none) { Utilities.DisplayErrorMessage(error); }
+            if (error != API_Error.NO_ERROR) { Utilities.DisplayErrorMessage(error); }
 
-            _settings = _evneRexAPI.GetSettings(out error, channel);
-            if (error != API_Error.none) { Utilities.DisplayErrorMessage(error); }
+            _settings = _evneRexAPI.GetSettings(out error);
+            if (error != API_Error.NO_ERROR) { Utilities.DisplayErrorMessage(error); }
 
-            _initialSettings = _evneRexAPI.GetInitialSettingList(out error, channel);
-            if (error != API_Error.none) { Utilities.DisplayErrorMessage(error); }
+            _initialSettings = _evneRexAPI.GetInitialSettingList(out error);
+            if (error != API_Error.NO_ERROR) { Utilities.DisplayErrorMessage(error); }
 
             _settingsToSave = new List<Setting>();
 
@@ -99,7 +99,7 @@ namespace aldaRio
         {
             // The settings are re-read from the device and the bound collection is rebuilt, so any
             // row objects held from before are stale after this call.
-            _settings = _evneRexAPI.GetSettings(out error, channel);
+            _settings = _evneRexAPI.GetSettings(out error);
             List<int> NotEqualSettingList = new();
             _settingsObservable = Utilities.ConvertSettingsListToSettingsObservable(_settings, _inHouse);
 
@@ -132,7 +132,7 @@ namespace aldaRio
             // parent's name. For example, row 7 with Index 2 resolves through row 5.
             int FoundIndex = update.Name != "" ? FindIndex(update.Name, _settings) : FindIndex(_settingsObservable[index - update.Index].Name, _settings);
 
-            if (_settings[FoundIndex].SettingCardinality == SettingCardinality.SINGLEVALUE)
+            if (_settings[FoundIndex].SettingCardinality == SettingCardinality.Singular)
             {
                 if (double.TryParse(_settingsObservable[index].SelectedItem.ToString(), out double resultNum))
                 {
@@ -143,7 +143,7 @@ namespace aldaRio
                     (_settings[FoundIndex].Values)[0] = _settingsObservable[index].SelectedItem;
                 }
             }
-            else if (_settings[FoundIndex].SettingCardinality == SettingCardinality.CYCLIC)
+            else if (_settings[FoundIndex].SettingCardinality == SettingCardinality.Dropdown)
             {
                 // For a CYCLIC setting, the chosen item is swapped into slot 0 of the observable's
                 // Values array and the old first item moves to the chosen slot. Slot 0 is
@@ -153,7 +153,7 @@ namespace aldaRio
                 (_settingsObservable[index].Values)[moveIndex] = (_settingsObservable[index].Values)[0];
                 (_settingsObservable[index].Values)[0] = _settingsObservable[index].SelectedItem;
             }
-            else if (_settings[FoundIndex].SettingCardinality == SettingCardinality.VALUELIST)
+            else if (_settings[FoundIndex].SettingCardinality == SettingCardinality.Array)
             {
                 List<object> valueList = new();
                 for(int i = 0; i < _settings[FoundIndex].Values.Length; i++)
@@ -175,7 +175,7 @@ namespace aldaRio
                 // edited in place. Any other list still holding the old instance, such as
                 // _settingsToSave, keeps the old values. The new SelectedItem is the first value
                 // of the list.
-                Setting update2 = new Setting(_settingsObservable[index - update.Index].Name, valueList.ToArray(), _settings[FoundIndex].Tags, SettingCardinality.VALUELIST, valueList[0]);
+                Setting update2 = new Setting(_settingsObservable[index - update.Index].Name, valueList.ToArray(), _settings[FoundIndex].Tags, SettingCardinality.Array, valueList[0]);
                 _settings[FoundIndex] = update2;
             }
 
@@ -217,7 +217,7 @@ namespace aldaRio
             // CYCLIC settings are compared by the item the user selected, not by the stored Values
             // array. This is because the swap above reorders that array without touching
             // _settings.
-            if (update.SettingCardinality != SettingCardinality.CYCLIC)
+            if (update.SettingCardinality != SettingCardinality.Dropdown)
             {
                 object[] uniqueValues = _initialSettings[FindIndex(uniqueID, _initialSettings)].Values;
                 object[] currerentValues = _settings[FindIndex(uniqueID, _settings)].Values;
@@ -271,12 +271,12 @@ namespace aldaRio
             StartLoadingAnimation();
 
             // The header is built here but nothing below uses it.
-            string header = "Settings" + (channel == ElectronicsChannel.ch1 ? "" : "__ch" + channel.ToString());
+            string header = "Settings" + (channel == ElectronicsChannel.Channel1 ? "" : "__ch" + channel.ToString());
             // SetUpSettingsListView first stages the settings in the API. SendJson then transmits
             // them on a worker thread so the UI thread keeps running the spinner.
-            _evneRexAPI.SetSettings(_settings, out API_Error error, channel);
+            _evneRexAPI.SetSettings(_settings, out API_Error error);
 
-            if (error != API_Error.none) 
+            if (error != API_Error.NO_ERROR) 
             { 
                 Utilities.DisplayErrorMessage(error);
                 // This early return leaves the UI blocked, the table disabled and the spinner
@@ -284,7 +284,7 @@ namespace aldaRio
                 return; 
             }
 
-            bool sent = await Task.Run(() => { return sent = _evneRexAPI.SendJson() == API_Error.none; });
+            bool sent = await Task.Run(() => { return sent = _evneRexAPI.SendJson(out error); });
 
             Dispatcher.Invoke(() =>
             {
@@ -295,13 +295,13 @@ namespace aldaRio
                     LoggerService.LogMessage(LogLevel.Information, "Update commited successfull ", false);
                     // A successful send makes the device's current state the new baseline.
                     // Rebuilding the list afterwards clears every highlight.
-                    _initialSettings = _evneRexAPI.GetInitialSettingList(out error, channel);
+                    _initialSettings = _evneRexAPI.GetInitialSettingList(out error);
                     SetUpSettingsListView();
                     DisplayCheckmarkAnimation();
                 }
                 else
                 {
-                    LoggerService.LogError("Committing update failed", false);
+                    LoggerService.LogError("Committing update failed", consoleOutput: false);
                     Utilities.DisplayErrorMessage(error);
                     DisplayCrossAnimation();
                 }
@@ -329,7 +329,7 @@ namespace aldaRio
             Dispatcher.Invoke(() =>
             {
                 // DisplayErrorMessage is called even when the reset succeeds. It presumably
-                // ignores API_Error.none.
+                // ignores API_Error.NO_ERROR.
                 Utilities.DisplayErrorMessage(error);
 
                 if (reset)
@@ -400,7 +400,7 @@ namespace aldaRio
                 }
                 catch(Exception e)
                 {
-                    LoggerService.LogError(e.Message, false);
+                    LoggerService.LogError(e.Message, consoleOutput: false);
                 }
             }
         }
@@ -483,7 +483,7 @@ namespace aldaRio
                 }
                 catch (Exception exception)
                 {
-                    LoggerService.LogError(exception.Message, false);
+                    LoggerService.LogError(exception.Message, consoleOutput: false);
                 }
             }
         }
@@ -714,10 +714,10 @@ namespace aldaRio
         {
             // At least one setting must be ticked before saving. Otherwise an argument error is
             // shown and no dialog opens.
-            TalleZa.ValidationResult settingsDataResult = EvneRexAPI_ErrorHandler.Check(new[] { _settingsToSave.Count > 0 }, new[] { API_Error.argumentError }, false);
+            TalleZa.ValidationResult settingsDataResult = EvneRexAPI_ErrorHandler.Check(new[] { _settingsToSave.Count > 0 }, new[] { API_Error.EMPTY_PARAMETER }, false);
             if (!settingsDataResult.IsValid)
             {
-                Utilities.DisplayErrorMessage(API_Error.argumentError);
+                Utilities.DisplayErrorMessage(API_Error.EMPTY_PARAMETER);
                 return;
             }
 
@@ -780,7 +780,7 @@ namespace aldaRio
             {
                 File.WriteAllText(dialog.FileName, _evneRexAPI.GetJsonAsString(out API_Error error));
 
-                if (error != API_Error.none) { Utilities.DisplayErrorMessage(error); }
+                if (error != API_Error.NO_ERROR) { Utilities.DisplayErrorMessage(error); }
             }
         }
 
@@ -799,7 +799,7 @@ namespace aldaRio
                 // The whole file is staged into the API's JSON before being parsed into a settings
                 // list. An empty list for this channel aborts, but the staged JSON is kept.
                 _evneRexAPI.ParseJsonStringToJson(json, out API_Error error);
-                List<Setting> settings = _evneRexAPI.ParseJsonStringToSettingsList(json, "Settings", out error, channel);
+                List<Setting> settings = _evneRexAPI.ParseJsonStringToSettingsList(json, "Settings", out error);
                 if (settings.Count < 1)
                 {
                     Utilities.DisplayErrorMessage(error);

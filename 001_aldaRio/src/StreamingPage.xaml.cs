@@ -9,7 +9,6 @@ using TalleZa;
 using System.IO;
 using System.Windows.Threading;
 using System.Threading.Channels;
-using eddyPlotting.Core;
 
 namespace aldaRio {
     public partial class StreamingPage : Page {
@@ -19,7 +18,7 @@ namespace aldaRio {
         private EvneRexAPI _evneRexAPI;
 
         private Channel<Packet> _channel;
-        private Channel<StreamingPoint> _visualizationChannel;
+        private Channel<StreamingDataPacket> _visualizationChannel;
         private Channel<StreamingDataPacket[]> _loggingChannel;
 
         private CancellationTokenSource? streamingCTS;
@@ -30,7 +29,7 @@ namespace aldaRio {
         float currentValue;
 
 
-        private LivePlottingViewModel LivePlottingViewModel { get; set; }
+        private DataPlottingViewModel LivePlottingViewModel { get; set; }
 
         private ICommand _startStreamCommand { get; set; }
         private ICommand _stopStreamCommand { get; set; }
@@ -50,14 +49,14 @@ namespace aldaRio {
             _evneRexAPI = evnerexAPI;
             _channel = channel;
 
-            LivePlottingViewModel = new LivePlottingViewModel(TimeStampDivider.Microseconds, TimingMode.TimeStamp);
+            LivePlottingViewModel = new DataPlottingViewModel();
             this.DataContext = LivePlottingViewModel;
 
             _streamingStopped += StopStreamingEvent;
 
             // The plot only needs recent points, so a capacity of 11 with DropOldest never blocks
             // the reader loop; the oldest unplotted point is discarded instead.
-            _visualizationChannel = Channel.CreateBounded<StreamingPoint>(new BoundedChannelOptions(11) { SingleWriter = true, FullMode = BoundedChannelFullMode.DropOldest });
+            _visualizationChannel = Channel.CreateBounded<StreamingDataPacket>(new BoundedChannelOptions(11) { SingleWriter = true, FullMode = BoundedChannelFullMode.DropOldest });
             // Logging buffer holds up to 100000 rows; once full, the oldest rows are dropped
             // rather than stalling the stream.
             _loggingChannel = Channel.CreateBounded<StreamingDataPacket[]>(new BoundedChannelOptions(100000) { SingleWriter = true, FullMode = BoundedChannelFullMode.DropOldest });
@@ -90,7 +89,7 @@ namespace aldaRio {
         }
 
         public async Task StartStreaming() {
-            LivePlottingViewModel.ReinitSeries();
+            LivePlottingViewModel.ClearSeries();
             PlotData();
 
             ChangeUIForStreaming(true);
@@ -235,7 +234,8 @@ namespace aldaRio {
 
                         // TryWrite never waits, because the bounded channel drops its oldest point
                         // when full.
-                        _visualizationChannel.Writer.TryWrite(new StreamingPoint(timeStamp, currentValue));
+                        temp.deltatime = (uint)timeStamp;
+                        _visualizationChannel.Writer.TryWrite(temp);
                     }
                 }
 
@@ -364,7 +364,7 @@ namespace aldaRio {
             // A different selected value gets a new view model, so points from the previous value
             // are not mixed in.
             if (_currentlyStreamedValue != (string)streamableValuesComboBox.SelectedItem) {
-                LivePlottingViewModel = new LivePlottingViewModel(TimeStampDivider.Microseconds, TimingMode.TimeStamp);
+                LivePlottingViewModel = new DataPlottingViewModel();
                 this.DataContext = LivePlottingViewModel;
                 _currentlyStreamedValue = (string)streamableValuesComboBox.SelectedItem;
             }
@@ -417,12 +417,13 @@ namespace aldaRio {
             if (sender is NumericTextBox tb) {
                 // MaxLimit is negated, which treats the X-axis window as a negative value. The
                 // rate multiplied by that window must stay under 100000. For example, rate 1000
-                // with MaxLimit -50 gives 50000, which is accepted.
-                if (double.TryParse(tb.Text, out var val) && val * (LivePlottingViewModel.XAxes[0].MaxLimit * -1) < 100000) {
-                    _evneRexAPI.SetStreamingSamplingRate((int) val);
+                // with MaxLimit -50 gives 50000, which is accepted. The time axis has no fixed
+                // MaxLimit (null), which counts as 0, so any number passes.
+                if (double.TryParse(tb.Text, out var val) && val * ((LivePlottingViewModel.XAxes[0].MaxLimit ?? 0) * -1) < 100000) {
+                    _evneRexAPI.SetStreamingSmaplingRate((int) val);
 
                     // A rate change rebuilds the view model, which discards the plotted points.
-                    LivePlottingViewModel = new LivePlottingViewModel(TimeStampDivider.Microseconds, TimingMode.TimeStamp);
+                    LivePlottingViewModel = new DataPlottingViewModel();
                     this.DataContext = LivePlottingViewModel;
                     _currentlyStreamedValue = (string)streamableValuesComboBox.SelectedItem;
                 }

@@ -177,9 +177,9 @@ namespace aldaRio
             for(int i=0;i< settings.Count();i++) 
             {
                 var setting = settings[i];
-                if (!setting.Tags.Contains(SettingTag.INHOUSE_ONLY) | inHouse)
+                if (!setting.Tags.Contains(SettingTag.Hidden) | inHouse)
                 {
-                    if(setting.SettingCardinality == SettingCardinality.VARIABLE)
+                    if(setting.SettingCardinality == SettingCardinality.Array)
                     {
                         for(int j = 0;j < ((object[]) setting.Values).Length; j++)
                         {
@@ -263,7 +263,7 @@ namespace aldaRio
         /// </summary>
         public static void DisplayErrorMessage(API_Error error)
         {
-            if (error == API_Error.API_NO_ERROR) return;
+            if (error == API_Error.NO_ERROR) return;
 
             MessageBoxButton button = MessageBoxButton.OK;
             MessageBoxImage icon = MessageBoxImage.Error;

@@ -18,7 +18,7 @@ using TalleZa;
 
 using Microsoft.Extensions.Logging;
 
-using EvneRexError = TalleZa.EvneRexError;
+using EvneRexError = TalleZa.API_Error;
 using LoggerService = TalleZa.LoggerService;
 using Timer = System.Timers.Timer;
 
@@ -97,7 +97,7 @@ namespace aldaRio {
                 _evneRexAPI = new EvneRexAPI("COM5", 8, _debug);
                 _evneRexAPI.DebugConnect(out EvneRexError error);
 
-                if(error == EvneRexError.EvneRex_NoError) {
+                if(error == EvneRexError.NO_ERROR) {
                     SetUpTabs();
                 } else {
                     Utilities.DisplayErrorMessage(error);
@@ -117,7 +117,7 @@ namespace aldaRio {
 
         async private void Connect() {
 
-            EvneRexError error = EvneRexError.EvneRex_NoError;
+            EvneRexError error = EvneRexError.NO_ERROR;
 
             string port = Utilities.ParsePort(COMPortSelector.SelectedItem.ToString());
 
@@ -152,7 +152,7 @@ namespace aldaRio {
 
                     EvneRexError closeError;
 
-                    _evneRexAPI.ClosePort(out closeError);
+                    _evneRexAPI.ClosePort(DisconnectReason.ManualDisconnect, out closeError);
 
                     Utilities.DisplayErrorMessage(closeError);
 
@@ -168,7 +168,7 @@ namespace aldaRio {
 
             // The null check goes through the error handler first; error keeps its result if
             // nothing else sets it.
-            if(EvneRexAPI_ErrorHandler.Check(_evneRexAPI != null, EvneRexError.EvneRex_NullPointer, out error).IsValid && _connected) {
+            if(EvneRexAPI_ErrorHandler.Check([_evneRexAPI != null], [EvneRexError.OBJECT_NULL], out error).IsValid && _connected) {
 
                 await Task.Run(() => {
                     // Disconnect returns true on success, so _connected is its negation.
@@ -188,7 +188,7 @@ namespace aldaRio {
 
                         Utilities.DisplayErrorMessage(error);
 
-                        _evneRexAPI.ClosePort(out error);
+                        _evneRexAPI.ClosePort(disconnectReason, out error);
 
                         Utilities.DisplayErrorMessage(error);
 
@@ -216,7 +216,7 @@ namespace aldaRio {
         private void OnClose() {
             EvneRexError error;
 
-            if(EvneRexAPI_ErrorHandler.Check(_evneRexAPI != null, EvneRexError.EvneRex_NullPointer).IsValid) {
+            if(EvneRexAPI_ErrorHandler.Check([_evneRexAPI != null], [EvneRexError.OBJECT_NULL]).IsValid) {
 
                 // The else-if below can never run, because any case where the port is open is
                 // already taken by this first branch.
@@ -225,7 +225,7 @@ namespace aldaRio {
                     _evneRexAPI.Disconnect(out error);
                 } else if(_evneRexAPI.IsPortOpen()) {
 
-                    _evneRexAPI.ClosePort(out error);
+                    _evneRexAPI.ClosePort(DisconnectReason.ManualDisconnect, out error);
                 }
             }
 
@@ -615,10 +615,5 @@ namespace aldaRio {
 
             NavigateToLandingPage();
         }
-    }
-
-    public enum DisconnectReason {
-        ManualDisconnect,
-        ConnectionLost
     }
 }
