@@ -572,11 +572,13 @@ public class EvneRexAPI
     /// <returns>returns false if something threw an exeption or couldnt be completed</returns>
     public bool ClosePort(DisconnectReason dr, out API_Error error)
     {
-        // CLOSE is sent only when the port is open; a ConnectionLost close always reports
-        // CONNECTION_LOST whatever the port close returns.
+        // CLOSE is sent only when the port is open and the device still answers (a write to a
+        // lost device throws and the port would stay open); a ConnectionLost close always
+        // reports CONNECTION_LOST whatever the port close returns.
         error = API_Error.NO_ERROR;
         if (
-            EvneRexAPI_ErrorHandler
+            dr != DisconnectReason.ConnectionLost
+            && EvneRexAPI_ErrorHandler
                 .Check(
                     [_genericCommunicationFunctions.IsPortOpen()],
                     [API_Error.PORT_CLOSED],

@@ -18,12 +18,9 @@ public class EvneRexApiTests : IDisposable
         _api = new EvneRexAPI(_device.PortPath, _channel);
     }
 
-    private bool _deviceGone;
-
     public void Dispose()
     {
-        if (!_deviceGone)
-            _api.ClosePort(DisconnectReason.ManualDisconnect, out _);
+        _api.ClosePort(DisconnectReason.ManualDisconnect, out _);
         _device.Dispose();
     }
 
@@ -186,10 +183,12 @@ public class EvneRexApiTests : IDisposable
         using var dead = new ManualResetEventSlim();
         _api.ConnectionDead += (_, _) => dead.Set();
         Thread.Sleep(500);
-        _deviceGone = true;
         _device.Dispose();
 
         Assert.True(dead.Wait(TimeSpan.FromSeconds(30)));
+        Assert.True(_api.ClosePort(DisconnectReason.ConnectionLost, out API_Error error));
+        Assert.Equal(API_Error.CONNECTION_LOST, error);
+        Assert.False(_api.IsPortOpen());
     }
 
     [Fact]
