@@ -85,7 +85,7 @@ namespace aldaRio
             foreach (var command in _commands)
             {
                 var postfixes = _evneRexAPI.ParsePostfixes(command.Key, out error);
-                // Commands tagged InternalUse get no button unless _inHouse is set; each one
+                // Commands tagged Hidden get no button unless _inHouse is set; each one
                 // skipped raises the offset applied to every later button's index.
                 if (!postfixes.Contains(SettingTag.Hidden) || _inHouse)
                 {
@@ -174,8 +174,8 @@ namespace aldaRio
             }
 
             bool sent = false;
-            // SendCommand runs on a worker thread so the UI keeps animating; only API_Error.NO_ERROR
-            // counts as success.
+            // SendCommand runs on a worker thread so the UI keeps animating; its result decides
+            // between checkmark and cross.
             await Task.Run(() => sent = _evneRexAPI.SendCommand(value, out error));
 
             Dispatcher.Invoke(() =>

@@ -67,7 +67,7 @@ public partial class LinearisationPage : Page, IChannelBasedPage
             LoadLinearisationTables(out API_Error e2);
             PopulateTable();
             _haveSettingsChanged = false;
-            // Called even when e2 is Success.
+            // Called even when e2 is NO_ERROR.
             Utilities.DisplayErrorMessage(e2);
         }
     }
@@ -162,7 +162,7 @@ public partial class LinearisationPage : Page, IChannelBasedPage
             {
                 // An unnamed row whose Index is greater than the first-met index throws
                 // IndexOutOfRangeException.
-                combinedSetting.Values[setting.Index] = setting.Values[0];
+                combinedSetting.Values[setting.Index] = Parsed(setting.SelectedItem);
                 continue;
             }
 
@@ -173,7 +173,7 @@ public partial class LinearisationPage : Page, IChannelBasedPage
                 // Array size comes from the first row met in reverse, i.e. the highest index;
                 // three value rows with indices 2 and 1 plus the named row give a length of 3.
                 combinedSetting.Values = new object[setting.Index + 1];
-                combinedSetting.Values[setting.Index] = setting.SelectedItem;
+                combinedSetting.Values[setting.Index] = Parsed(setting.SelectedItem);
 
                 combinedSetting.SettingCardinality = SettingCardinality.Array;
                 continue;
@@ -185,7 +185,7 @@ public partial class LinearisationPage : Page, IChannelBasedPage
 
                 combinedSetting.Name = setting.Name;
 
-                combinedSetting.Values[0] = setting.Values[0];
+                combinedSetting.Values[0] = Parsed(setting.SelectedItem);
 
                 settings.Add(combinedSetting);
                 combinedSetting = null;
@@ -207,6 +207,14 @@ public partial class LinearisationPage : Page, IChannelBasedPage
 
         // Sending runs off the UI thread; the result is not used further.
         bool sent = await Task.Run(() => _evneRexAPI.SendJson(out error));
+    }
+
+    /// <summary>
+    /// A cell edited in the table holds text; numbers go back to the device as numbers.
+    /// </summary>
+    private static object Parsed(object value)
+    {
+        return double.TryParse(value?.ToString(), out double number) ? number : value;
     }
 
     private void ShowLoadDialog()

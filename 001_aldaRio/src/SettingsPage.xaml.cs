@@ -106,7 +106,7 @@ namespace aldaRio
             // Check every setting for equality
             for (int i = 0; i < _settingsObservable.Count(); i++)
             {
-                // The observable list can contain more rows than _settings, since VALUELIST
+                // The observable list can contain more rows than _settings, since Array
                 // entries are split into sub-rows. The lookup by name maps each row back to its
                 // setting, and a sub-row with an empty name falls back to the first setting.
                 // Positions in _settings and _initialSettings are assumed to line up.
@@ -127,7 +127,7 @@ namespace aldaRio
         // settings and the mirrored _settingsObservable object where its values where changed
         private void UpdateSettings(Setting update, int index)
         {
-            // A row with an empty Name is a sub-row of a VALUELIST setting. Its Index is the
+            // A row with an empty Name is a sub-row of a Array setting. Its Index is the
             // offset from the parent row, so index - update.Index points to the row that holds the
             // parent's name. For example, row 7 with Index 2 resolves through row 5.
             int FoundIndex = update.Name != "" ? FindIndex(update.Name, _settings) : FindIndex(_settingsObservable[index - update.Index].Name, _settings);
@@ -145,7 +145,7 @@ namespace aldaRio
             }
             else if (_settings[FoundIndex].SettingCardinality == SettingCardinality.Dropdown)
             {
-                // For a CYCLIC setting, the chosen item is swapped into slot 0 of the observable's
+                // For a Dropdown setting, the chosen item is swapped into slot 0 of the observable's
                 // Values array and the old first item moves to the chosen slot. Slot 0 is
                 // therefore the active value. For example, with [A, B, C] and C selected, the
                 // array becomes [C, B, A].
@@ -159,7 +159,7 @@ namespace aldaRio
                 for(int i = 0; i < _settings[FoundIndex].Values.Length; i++)
                 {
                     // The parent row is at index - update.Index, and its i-th value is read from
-                    // the row i positions below it. The rows of one VALUELIST must therefore stay
+                    // the row i positions below it. The rows of one Array must therefore stay
                     // contiguous and in the same order as _settings[FoundIndex].Values.
                     if (double.TryParse(_settingsObservable[index - update.Index + i].SelectedItem.ToString(), out double resultNum))
                     {
@@ -167,11 +167,11 @@ namespace aldaRio
                     }
                     else
                     {
-                        valueList.Add(_settingsObservable[i].SelectedItem);
+                        valueList.Add(_settingsObservable[index - update.Index + i].SelectedItem);
                     }
                 }
 
-                // The VALUELIST setting is replaced as a whole with a new Setting rather than
+                // The Array setting is replaced as a whole with a new Setting rather than
                 // edited in place. Any other list still holding the old instance, such as
                 // _settingsToSave, keeps the old values. The new SelectedItem is the first value
                 // of the list.
@@ -214,7 +214,7 @@ namespace aldaRio
             // uses the row's own name.
             var uniqueID = update.Index < 1 ? update.Name : _settingsObservable[index - update.Index].Name;
 
-            // CYCLIC settings are compared by the item the user selected, not by the stored Values
+            // Dropdown settings are compared by the item the user selected, not by the stored Values
             // array. This is because the swap above reorders that array without touching
             // _settings.
             if (update.SettingCardinality != SettingCardinality.Dropdown)
@@ -796,10 +796,9 @@ namespace aldaRio
             if ((bool)openFileDialog.ShowDialog())
             {
                 string json = File.ReadAllText(openFileDialog.FileName);
-                // The whole file is staged into the API's JSON before being parsed into a settings
-                // list. An empty list for this channel aborts, but the staged JSON is kept.
-                _evneRexAPI.ParseJsonStringToJson(json, out API_Error error);
-                List<Setting> settings = _evneRexAPI.ParseJsonStringToSettingsList(json, "Settings", out error);
+                // The file's settings are merged by name into the API's list; the device's JSON
+                // stays until Update, so Revert goes back to it. An empty list aborts.
+                List<Setting> settings = _evneRexAPI.ParseJsonStringToSettingsList(json, "Settings", out API_Error error);
                 if (settings.Count < 1)
                 {
                     Utilities.DisplayErrorMessage(error);
