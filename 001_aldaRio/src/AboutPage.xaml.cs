@@ -65,12 +65,12 @@ namespace aldaRio
         }
 
         /// <summary>
-        /// Context menu handler. The sender is the MenuItem, not the ListView, so the cast yields
-        /// null and nothing is copied along this path.
+        /// Context menu handler. The sender is the MenuItem; the ListView is the target its context
+        /// menu was opened on.
         /// </summary>
         private void CopyAboutPageValues(object sender, RoutedEventArgs e)
         {
-            ListView listView = sender as ListView;
+            ListView listView = ((sender as MenuItem)?.Parent as ContextMenu)?.PlacementTarget as ListView;
             if (listView != null && listView.SelectedItem != null)
             {
                 var item = listView.SelectedItem;

@@ -80,7 +80,8 @@ namespace aldaRio
         /// </summary>
         private void CopyInfoPageValues(object sender, RoutedEventArgs e)
         {
-            if (sender is ListView listView && listView.SelectedItem != null)
+            // The sender is the MenuItem; the ListView is the target its context menu opened on.
+            if (((sender as MenuItem)?.Parent as ContextMenu)?.PlacementTarget is ListView listView && listView.SelectedItem != null)
             {
                 var selectedItem = listView.SelectedItem;
 

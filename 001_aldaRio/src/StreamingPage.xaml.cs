@@ -185,6 +185,8 @@ namespace aldaRio {
             // This array is reused for every packet and each entry is overwritten in place, so it
             // must not be kept after logging.
             StreamingDataPacket[] streamPacket = new StreamingDataPacket[streamableValues.Length];
+            // Stopping cancels the loop with an exception, so the log file is closed in finally.
+            try {
             await foreach (var p in _channel.Reader.ReadAllAsync(ct)) {
                 ct.ThrowIfCancellationRequested();
 
@@ -244,8 +246,10 @@ namespace aldaRio {
                 }
             }
 
-            sw.Close();
-            sw.Dispose();
+            }
+            finally {
+                sw?.Dispose();
+            }
         }
 
         #endregion
