@@ -56,6 +56,15 @@ public class RuleTests
     }
 
     [Fact]
+    public void NumberOfChannels_CountsTheSettingsSections()
+    {
+        var json = new JsonManager();
+        Assert.Equal(0, json.GetNumberOfChannels());
+        Assert.True(json.String2JSON("""{"Commands":{},"Settings":{"A":1},"Settings__chChannel2":{"A":2},"Linearisation__h_":{"B":1}}""", out _));
+        Assert.Equal(2, json.GetNumberOfChannels());
+    }
+
+    [Fact]
     public void SettingsList_RoundTripsThroughItsJsonString()
     {
         var json = new JsonManager();
