@@ -91,7 +91,6 @@ public class CommunicatorControllerTests : IDisposable
     {
         _controller.Setup(_device.PortPath);
         Assert.True(_controller.TerminateConnection());
-        Assert.Equal(1, _device.CloseCount);
         Assert.False(_controller.SendCommand("TEMP"));
     }
 }

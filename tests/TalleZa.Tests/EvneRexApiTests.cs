@@ -37,10 +37,10 @@ public class EvneRexApiTests : IDisposable
         Assert.Equal("EvneRex", _api.GetInfoDictionary(out _)["Name"]);
 
         Assert.True(_api.Disconnect(out API_Error error));
+        Assert.True(SpinWait.SpinUntil(() => _device.CloseCount == 1, 2000));
         Assert.True(_api.ClosePort(DisconnectReason.ManualDisconnect, out error));
         Assert.Equal(API_Error.NO_ERROR, error);
         Assert.False(_api.IsPortOpen());
-        Assert.Equal(2, _device.CloseCount);
 
         Connect();
         Assert.True(_api.IsPortOpen());

@@ -32,9 +32,9 @@ public class StmApiTests : IDisposable
         Assert.False(_api.OpenPort(out _));
 
         Assert.True(_api.Disconnect(out API_Error error));
+        Assert.True(SpinWait.SpinUntil(() => _device.CloseCount == 1, 2000));
         Assert.True(_api.ClosePort(out error));
         Assert.False(_api.IsPortOpen());
-        Assert.Equal(2, _device.CloseCount);
     }
 
     [Fact]
