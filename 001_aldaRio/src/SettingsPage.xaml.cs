@@ -127,7 +127,7 @@ namespace aldaRio
         // settings and the mirrored _settingsObservable object where its values where changed
         private void UpdateSettings(Setting update, int index)
         {
-            // A row with an empty Name is a sub-row of a Array setting. Its Index is the
+            // A row with an empty Name is a sub-row of an Array setting. Its Index is the
             // offset from the parent row, so index - update.Index points to the row that holds the
             // parent's name. For example, row 7 with Index 2 resolves through row 5.
             int FoundIndex = update.Name != "" ? FindIndex(update.Name, _settings) : FindIndex(_settingsObservable[index - update.Index].Name, _settings);
