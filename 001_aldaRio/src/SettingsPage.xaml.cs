@@ -22,6 +22,8 @@ namespace aldaRio
     public partial class SettingsPage : Page, IChannelBasedPage
     {
         public ElectronicsChannel channel { get; set; }
+        // The channel's section of the description: "Settings" for Channel1, "Settings__ch" + its name otherwise.
+        private string header => "Settings" + (channel == ElectronicsChannel.Channel1 ? "" : "__ch" + channel.ToString());
         private ICommand _updateCommand { get; set; }
         private ICommand _revertCommand { get; set; }
         private ICommand _saveAllToDiskCommand { get; set; }
@@ -56,10 +58,10 @@ namespace aldaRio
             _evneRexAPI.ResetSettings(out error);
             if (error != API_Error.NO_ERROR) { Utilities.DisplayErrorMessage(error); }
 
-            _settings = _evneRexAPI.GetSettings(out error);
+            _settings = _evneRexAPI.GetSettings(out error, header);
             if (error != API_Error.NO_ERROR) { Utilities.DisplayErrorMessage(error); }
 
-            _initialSettings = _evneRexAPI.GetInitialSettingList(out error);
+            _initialSettings = _evneRexAPI.GetInitialSettingList(out error, header);
             if (error != API_Error.NO_ERROR) { Utilities.DisplayErrorMessage(error); }
 
             _settingsToSave = new List<Setting>();
@@ -99,7 +101,7 @@ namespace aldaRio
         {
             // The settings are re-read from the device and the bound collection is rebuilt, so any
             // row objects held from before are stale after this call.
-            _settings = _evneRexAPI.GetSettings(out error);
+            _settings = _evneRexAPI.GetSettings(out error, header);
             List<int> NotEqualSettingList = new();
             _settingsObservable = Utilities.ConvertSettingsListToSettingsObservable(_settings, _inHouse);
 
@@ -270,11 +272,9 @@ namespace aldaRio
             DisableSettingsTable();
             StartLoadingAnimation();
 
-            // The header is built here but nothing below uses it.
-            string header = "Settings" + (channel == ElectronicsChannel.Channel1 ? "" : "__ch" + channel.ToString());
             // SetUpSettingsListView first stages the settings in the API. SendJson then transmits
             // them on a worker thread so the UI thread keeps running the spinner.
-            _evneRexAPI.SetSettings(_settings, out API_Error error);
+            _evneRexAPI.SetSettings(_settings, out API_Error error, header);
 
             if (error != API_Error.NO_ERROR) 
             { 
@@ -295,7 +295,7 @@ namespace aldaRio
                     LoggerService.LogMessage(LogLevel.Information, "Update commited successfull ", false);
                     // A successful send makes the device's current state the new baseline.
                     // Rebuilding the list afterwards clears every highlight.
-                    _initialSettings = _evneRexAPI.GetInitialSettingList(out error);
+                    _initialSettings = _evneRexAPI.GetInitialSettingList(out error, header);
                     SetUpSettingsListView();
                     DisplayCheckmarkAnimation();
                 }

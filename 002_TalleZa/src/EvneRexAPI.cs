@@ -239,8 +239,7 @@ public class EvneRexAPI
         if (!response)
         {
             error = error1;
-            // Keep-alive is restarted on send failure and on success, but not when the ACK fails,
-            // so after a missing ACK no pings run until another call restarts them.
+            // Keep-alive is restarted on every way out: send failure, failed ACK and success.
             StartKeepAlive();
             return false;
         }
@@ -255,6 +254,7 @@ public class EvneRexAPI
             // (BAD_COMMUNICATION); anything else with a failed ACK is treated as wrong bytes.
             error = sendFailure == API_Error.REQUEST_DENIED ? sendFailure
                 : remainingBytes <= -1 ? API_Error.BAD_COMMUNICATION : API_Error.WRONG_BYTES;
+            StartKeepAlive();
             return false;
         }
 
@@ -654,9 +654,9 @@ public class EvneRexAPI
     /// Gets the info from the Json document
     /// </summary>
     /// <returns>A list of Settings</returns>
-    public List<Setting> GetSettings(out API_Error error)
+    public List<Setting> GetSettings(out API_Error error, string header = "Settings")
     {
-        return _genericCommunicationFunctions.GetSettings(out error);
+        return _genericCommunicationFunctions.GetSettings(out error, header);
     }
 
     /// <summary>
@@ -696,9 +696,9 @@ public class EvneRexAPI
         return _genericCommunicationFunctions.UpdateLinearisation(settings, out error);
     }
 
-    public bool SetSettings(List<Setting> settings, out API_Error error)
+    public bool SetSettings(List<Setting> settings, out API_Error error, string header = "Settings")
     {
-        return _genericCommunicationFunctions.SetSettings(settings, out error);
+        return _genericCommunicationFunctions.SetSettings(settings, out error, header);
     }
 
     public bool ResetSettings(out API_Error error)
@@ -706,9 +706,9 @@ public class EvneRexAPI
         return _genericCommunicationFunctions.ResetSettings(out error);
     }
 
-    public List<Setting> GetInitialSettingList(out API_Error error)
+    public List<Setting> GetInitialSettingList(out API_Error error, string header = "Settings")
     {
-        return _genericCommunicationFunctions.GetInitialSettingList(out error);
+        return _genericCommunicationFunctions.GetInitialSettingList(out error, header);
     }
 
     public void SetCalibrationParameters(

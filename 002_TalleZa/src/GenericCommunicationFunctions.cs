@@ -694,9 +694,9 @@ namespace TalleZa
         /// </summary>
         /// <param name="error"></param>
         /// <returns></returns>
-        public List<Setting> GetSettings(out API_Error error)
+        public List<Setting> GetSettings(out API_Error error, string header = "Settings")
         {
-            return _jsonManager.GetSettingsList(out error);
+            return _jsonManager.GetSettingsList(out error, header);
         }
         /// <summary>
         /// Returns Linearisation settings, Which are nothing more than settings found in the Settings Json.
@@ -724,9 +724,9 @@ namespace TalleZa
         /// <param name="settings"></param>
         /// <param name="error"></param>
         /// <returns></returns>
-        public bool SetSettings(List<Setting> settings, out API_Error error)
+        public bool SetSettings(List<Setting> settings, out API_Error error, string header = "Settings")
         {
-            return _jsonManager.UpdateSettings(settings,out error);
+            return _jsonManager.UpdateSettings(settings,out error, header);
         }
         /// <summary>
         /// Method to set the linearisation Table Settings on the current json
@@ -753,9 +753,9 @@ namespace TalleZa
         /// </summary>
         /// <param name="error"></param>
         /// <returns></returns>
-        public List<Setting> GetInitialSettingList(out API_Error error)
+        public List<Setting> GetInitialSettingList(out API_Error error, string header = "Settings")
         {
-            return _jsonManager.GetInitialSettingList(out error);
+            return _jsonManager.GetInitialSettingList(out error, header);
         }
         /// <summary>
         /// Method to set the factory settings 

@@ -482,11 +482,11 @@ namespace TalleZa
         /// </summary>
         /// <param name="error">An API_Error.</param>
         /// <returns>A list of Settings.</returns>
-        public List<Setting> GetInitialSettingList(out API_Error error)
+        public List<Setting> GetInitialSettingList(out API_Error error, string header = "Settings")
         {
             var temp = new List<Setting>();
             ValidationResult res = EvneRexAPI_ErrorHandler.Check(
-                new[] { _root != null, (temp = JsonToSettingsList(_root, "Settings", out error)).Count() > 0 },
+                new[] { _root != null, (temp = JsonToSettingsList(_root, header, out error)).Count() > 0 },
                 new[] { API_Error.JSON_NULL, API_Error.SETTING_MALFORMED },
                 out error);
             return temp;
@@ -553,8 +553,12 @@ namespace TalleZa
         /// </summary>
         /// <param name="error"></param>
         /// <returns></returns>
-        public List<Setting> GetSettingsList(out API_Error error)
+        public List<Setting> GetSettingsList(out API_Error error, string header = "Settings")
         {
+            // Only the "Settings" section is kept as a list; another channel's section is parsed
+            // from the description.
+            if (header != "Settings")
+                return GetInitialSettingList(out error, header);
             ValidationResult res = EvneRexAPI_ErrorHandler.Check(
                 new[] { _settings != null },
                 new[] { API_Error.JSON_NULL },
@@ -892,7 +896,7 @@ namespace TalleZa
         /// <param name="settingsNew"></param>
         /// <param name="error"></param>
         /// <returns></returns>
-        public bool UpdateSettings(List<Setting> settingsNew, out API_Error error)
+        public bool UpdateSettings(List<Setting> settingsNew, out API_Error error, string header = "Settings")
         {
             ValidationResult res = EvneRexAPI_ErrorHandler.Check(
                 new[] { _root != null, settingsNew.Count() > 0 },
@@ -901,12 +905,13 @@ namespace TalleZa
 
             if (res.IsValid)
             {
-                // The whole "Settings" object is rebuilt from the given list, so settings not in
-                // the list are dropped from the JSON.
-                _root["Settings"] = ParseSettingsListToJson(settingsNew, out error);
+                // The whole section is rebuilt from the given list, so settings not in the list
+                // are dropped from the JSON.
+                _root[header] = ParseSettingsListToJson(settingsNew, out error);
 
                 // older settings get overwritten
-                _settings = settingsNew;
+                if (header == "Settings")
+                    _settings = settingsNew;
             }
 
             return res.IsValid;

@@ -134,6 +134,29 @@ public class EvneRexApiTests : IDisposable
     }
 
     [Fact]
+    public void ChannelSettings_ChangedAndSent_ReplaceOnlyTheirSection()
+    {
+        var description = JsonNode.Parse(Description.Text)!.AsObject();
+        description["Settings__chChannel2"] = description["Settings"]!.DeepClone();
+        using var device = new Device(description.ToJsonString());
+        var api = new EvneRexAPI(device.PortPath);
+        Assert.True(api.Connect(false, out API_Error error), error.ToString());
+        Assert.Equal(2, api.GetNumberOfChannels());
+        var channel2 = api.GetSettings(out _, "Settings__chChannel2");
+        channel2.Single(s => s.Name == "Offset_mm_").SelectedItem = 2.5;
+
+        Assert.True(api.SetSettings(channel2, out error, "Settings__chChannel2"), error.ToString());
+        Assert.True(api.SendJson(out error), error.ToString());
+        api.ClosePort(DisconnectReason.ManualDisconnect, out _);
+
+        var onDevice = JsonNode.Parse(device.Description)!;
+        Assert.Equal(2.5, onDevice["Settings__chChannel2"]!["Offset_mm_"]!.GetValue<double>());
+        Assert.Equal(0.5, onDevice["Settings"]!["Offset_mm_"]!.GetValue<double>());
+        Assert.Equal(0.5, api.GetSettings(out _).Single(s => s.Name == "Offset_mm_").SelectedItem);
+        Assert.Equal(2.5, api.GetInitialSettingList(out _, "Settings__chChannel2").Single(s => s.Name == "Offset_mm_").SelectedItem);
+    }
+
+    [Fact]
     public async Task Streaming_FillsTheChannelUntilStopped()
     {
         Connect();
@@ -176,12 +199,19 @@ public class EvneRexApiTests : IDisposable
         Assert.InRange(BitConverter.ToInt32(packet.content, 9), 0, 3000);
     }
 
-    [Fact]
-    public void KeepAlive_RaisesConnectionDead_WhenTheDeviceGoesAway()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void KeepAlive_RaisesConnectionDead_WhenTheDeviceGoesAway(bool deniedCommandFirst)
     {
         Connect(keepAlive: true);
         using var dead = new ManualResetEventSlim();
         _api.ConnectionDead += (_, _) => dead.Set();
+        if (deniedCommandFirst)
+        {
+            Assert.False(_api.SendCommand(99, out API_Error denied));
+            Assert.Equal(API_Error.REQUEST_DENIED, denied);
+        }
         Thread.Sleep(500);
         _device.Dispose();
 
