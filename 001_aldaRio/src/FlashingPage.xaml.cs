@@ -239,10 +239,9 @@ namespace aldaRio
             // {"1","2","3"}. The file name must contain the 'V' marker that ParseVersionNumber
             // expects.
             Version firmwareVersion = new Version(ParseVersionNumber(firmwarePath).Split('.'));
-            // This indexer throws KeyNotFoundException for devices with no entry. Only EvneRexISC
-            // and EvneRex are seeded in LoadRecentBinariesList, so a firmware mapped to DORDANOR or
-            // Unknown stops here.
-            if(latestFirmwareVersions[device].IsNewerThan(firmwareVersion))
+            // Only EvneRexISC and EvneRex are seeded in LoadRecentBinariesList; a firmware mapped to
+            // DORDANOR or Unknown has no upstream version and is flashed without asking.
+            if(latestFirmwareVersions.TryGetValue(device, out Version latest) && latest.IsNewerThan(firmwareVersion))
             {
                 MessageBoxResult result = MessageBox.Show("Die aktuelle ausgewählte Firmware ist nicht die aktuellste Version. Soll mit dem Flashen fortgefahren werden?", "Firmware Version veraltet", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 if(result == MessageBoxResult.No)

@@ -169,7 +169,8 @@ public partial class LinearisationPage : Page, IChannelBasedPage
             // Setting is part of multi list and haven't got a combinedSetting yet
             if (setting.Name == "" && combinedSetting == null)
             {
-                combinedSetting = setting;
+                // A new Setting, so the grid's own rows stay as they are for the next Update.
+                combinedSetting = new Setting(setting.Name, setting.Values, setting.Tags, setting.SettingCardinality, setting.SelectedItem, setting.Index);
                 // Array size comes from the first row met in reverse, i.e. the highest index;
                 // three value rows with indices 2 and 1 plus the named row give a length of 3.
                 combinedSetting.Values = new object[setting.Index + 1];

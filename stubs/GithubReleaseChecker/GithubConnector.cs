@@ -28,9 +28,11 @@ public class GithubConnector
     {
         try
         {
-            var response = await _client.Connection.Get<byte[]>(
+            // A binary body comes back as a stream, not as byte[].
+            var response = await _client.Connection.Get<Stream>(
                 new Uri(asset.Url), new Dictionary<string, string>(), "application/octet-stream");
-            await File.WriteAllBytesAsync(Path.Combine(directory, asset.Name), response.Body);
+            using var file = File.Create(Path.Combine(directory, asset.Name));
+            await response.Body.CopyToAsync(file);
             return true;
         }
         catch (Exception)
