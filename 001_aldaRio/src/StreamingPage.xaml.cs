@@ -185,8 +185,9 @@ namespace aldaRio {
             // This array is reused for every packet and each entry is overwritten in place, so it
             // must not be kept after logging.
             StreamingDataPacket[] streamPacket = new StreamingDataPacket[streamableValues.Length];
-            // Stopping cancels the loop with an exception, so the log file is closed in finally.
-            try {
+            // Stopping cancels the loop with an exception; this using declaration still closes the
+            // log file then.
+            using var logFile = sw;
             await foreach (var p in _channel.Reader.ReadAllAsync(ct)) {
                 ct.ThrowIfCancellationRequested();
 
@@ -246,10 +247,8 @@ namespace aldaRio {
                 }
             }
 
-            }
-            finally {
-                sw?.Dispose();
-            }
+            sw.Close();
+            sw.Dispose();
         }
 
         #endregion

@@ -243,8 +243,14 @@ namespace TalleZa
                         this._mutex.WaitOne();
                         // Read may return fewer bytes than asked; the count it returns is not
                         // checked, so the buffer tail could stay zero.
-                        try { this._serialPort.Read(buffer,0,bytesToRead); }
-                        finally { this._mutex.ReleaseMutex(); }
+                        try
+                        {
+                            this._serialPort.Read(buffer,0,bytesToRead);
+                        }
+                        finally
+                        {
+                            this._mutex.ReleaseMutex();
+                        }
                         return buffer;
                     }
                     catch(Exception e)
@@ -441,8 +447,14 @@ namespace TalleZa
             if(check.IsValid)
             {
                 this._mutex.WaitOne();
-                try { this._serialPort.Write(data, 0, data.Length); }
-                finally { this._mutex.ReleaseMutex(); }
+                try
+                {
+                    this._serialPort.Write(data, 0, data.Length);
+                }
+                finally
+                {
+                    this._mutex.ReleaseMutex();
+                }
                 return true;
             }
             return false;

@@ -119,21 +119,6 @@ public class EvneRexApiTests : IDisposable
     }
 
     [Fact]
-    public void Settings_SavedAsString_LoadBack()
-    {
-        Connect();
-        var settings = _api.GetSettings(out _);
-        settings.Single(s => s.Name == "Label").SelectedItem = "Left";
-        string file = _api.ParseSettingsListToString(settings, out API_Error error);
-        _api.ResetSettings(out _);
-
-        var loaded = _api.ParseJsonStringToSettingsList(file, "Settings", out error);
-        Assert.Equal(API_Error.NO_ERROR, error);
-        Assert.Equal("Left", loaded.Single(s => s.Name == "Label").SelectedItem);
-        Assert.Equal(settings.Select(s => s.Name), loaded.Select(s => s.Name));
-    }
-
-    [Fact]
     public void ChannelSettings_ChangedAndSent_ReplaceOnlyTheirSection()
     {
         var description = JsonNode.Parse(Description.Text)!.AsObject();

@@ -72,6 +72,7 @@ public class RuleTests
         var settings = json.GetSettingsList(out _);
         settings.Single(s => s.Name == "Offset_mm_").SelectedItem = 1.25;
         settings.Single(s => s.Name == "Invert").SelectedItem = true;
+        settings.Single(s => s.Name == "Label").SelectedItem = "Left";
 
         string text = json.ParseSettingsListToString(settings, out API_Error error);
         Assert.Equal(API_Error.NO_ERROR, error);
