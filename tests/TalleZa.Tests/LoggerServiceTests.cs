@@ -3,6 +3,9 @@ using Xunit;
 
 namespace TalleZa.Tests;
 
+/// <summary>Runs alone: the error list is shared by the whole process, and other tests log errors into it.</summary>
+[CollectionDefinition(nameof(LoggerServiceTests), DisableParallelization = true)]
+[Collection(nameof(LoggerServiceTests))]
 public class LoggerServiceTests
 {
     [Fact]
