@@ -5,8 +5,8 @@ using Microsoft.Extensions.Logging;
 namespace TalleZa;
 
 /// <summary>
-/// Thin front end over EvneRexAPI; every call except Setup and GetJsonElementByPropertyName returns
-/// false or an empty result until Setup has connected.
+/// Thin front end over EvneRexAPI; every call except Setup returns false or an empty result until
+/// Setup has connected (GetJsonElementByPropertyName until Setup has created the API).
 /// </summary>
 public class CommunicatorController
 {
@@ -231,8 +231,8 @@ public class CommunicatorController
     public String GetJsonElementByPropertyName(String propertyName)
     {
         var v = EvneRexAPI_ErrorHandler.Check([propertyName != ""], [API_Error.EMPTY_PARAMETER]);
-        // Unlike the other members this does not check _setup, so it relies on _evneRexAPI already
-        // being created.
-        return v.IsValid ? _evneRexAPI.GetJsonElementByPropertyName(propertyName) : "";
+        // Unlike the other members this does not check _setup; it answers "" until Setup has
+        // created _evneRexAPI.
+        return v.IsValid ? _evneRexAPI?.GetJsonElementByPropertyName(propertyName) ?? "" : "";
     }
 }

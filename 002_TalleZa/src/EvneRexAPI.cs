@@ -57,7 +57,7 @@ public class EvneRexAPI
     {
         _debugMode = debugMode;
 
-        _genericCommunicationFunctions = new(serialPort, timeout, false);
+        _genericCommunicationFunctions = new(serialPort, timeout, debugMode);
         ConnectionDead += ConnectionDeadEventInitializer;
         HaveSettingsChangedEvent += HaveSettingsChangedEventInitializer;
     }
@@ -460,15 +460,16 @@ public class EvneRexAPI
     private async Task StartKeepAlive()
     {
         if (!keepAliveEnabled) return;
-        // A fresh source each start; CancelKeepAlive cancels only the most recent one.
-        _keepAliveCTS = new CancellationTokenSource();
+        // A fresh source each start; a pinger still running is cancelled first, so only one runs.
+        CancelKeepAlive();
+        var keepAliveCTS = _keepAliveCTS = new CancellationTokenSource();
 
         try
         {
-            var task = Task.Run(() => SendKeepAlive(_keepAliveCTS.Token));
+            var task = Task.Run(() => SendKeepAlive(keepAliveCTS.Token));
             await task;
         }
-        catch (OperationCanceledException) when (_keepAliveCTS.IsCancellationRequested)
+        catch (OperationCanceledException) when (keepAliveCTS.IsCancellationRequested)
         {
             LoggerService.LogError($"KeepAlive cancelled on request");
         }
@@ -572,9 +573,10 @@ public class EvneRexAPI
     /// <returns>returns false if something threw an exeption or couldnt be completed</returns>
     public bool ClosePort(DisconnectReason dr, out API_Error error)
     {
-        // CLOSE is sent only when the port is open and the device still answers (a write to a
-        // lost device throws and the port would stay open); a ConnectionLost close always
-        // reports CONNECTION_LOST whatever the port close returns.
+        // Keep-alive stops first so it cannot ping the closed port. CLOSE is sent only when the
+        // port is open and the device still answers; a ConnectionLost close always reports
+        // CONNECTION_LOST whatever the port close returns.
+        CancelKeepAlive();
         error = API_Error.NO_ERROR;
         if (
             dr != DisconnectReason.ConnectionLost

@@ -49,7 +49,7 @@ namespace TalleZa
             public GenericCommunicationFunctions(string sp, int timeout, Channel<Packet> channel, bool debug=false)
             {
                 // This constructor allows streaming, because a non-null channel sets the stream
-                // flag; the debug flag alone also lets StartRead run the simulated packet loop.
+                // flag; with the debug flag StartRead runs the simulated packet loop into it.
                 _jsonManager  = new JsonManager();
                 _connectionInformation = new ConnectionInformation(sp, timeout);
                 _serialPort = _connectionInformation.SerialPort;
@@ -66,9 +66,7 @@ namespace TalleZa
             /// <param name="timeout"></param>
             public GenericCommunicationFunctions(string sp, int timeout, bool debug=false)
             {
-                // Without a channel the real streaming loop returns at once; with debug set it
-                // still runs the simulated loop, which writes to a channel that is never assigned
-                // here.
+                // Without a channel StartRead refuses to stream, the simulated debug loop too.
                 _canStream = false;
                 _jsonManager  = new JsonManager();
                 _connectionInformation = new ConnectionInformation(sp, timeout);
@@ -136,11 +134,11 @@ namespace TalleZa
 
                     LoggerService.LogMessage(LogLevel.Information, "Port is open: " + this._serialPort.IsOpen);
                 }
-            // If exception thrown, port was not opened, hence port  still stays in the closed state
+            // If exception thrown, port is closed (if it opened before the failure), hence port stays in the closed state
                 catch(Exception)
                 {
-                    // The check reports PORT_CLOSED through the error output when the port did not
-                    // open.
+                    this._serialPort.Close();
+                    // The check reports PORT_CLOSED through the error output, as the port is closed.
                     var check = EvneRexAPI_ErrorHandler.Check(new bool[]{this._serialPort.IsOpen}, new API_Error[]{API_Error.PORT_CLOSED},out error);
                     this._serialPort = new SerialPort(_serialPort.PortName);
                     this._serialPort.Dispose();
@@ -273,9 +271,9 @@ namespace TalleZa
         /// <returns></returns>
         public bool StartRead(out API_Error error, CancellationToken token)
         {
-            // Streaming needs either a channel or debug mode; with neither, OBJECT_NULL is
-            // returned and no task starts.
-            if(!(this._canStream || this._debug))
+            // Streaming needs a channel, the simulated debug stream too; without one, OBJECT_NULL
+            // is returned and no task starts.
+            if(!this._canStream)
             {
                 error = API_Error.OBJECT_NULL;
                 return false;
@@ -309,7 +307,7 @@ namespace TalleZa
                 while(!token.IsCancellationRequested)
                 {
                     // Emit a simulated packet roughly every 100 ms
-                    if(Math.Abs(System.DateTime.Now.Millisecond-stamp.Millisecond) > 100)
+                    if((System.DateTime.Now-stamp).TotalMilliseconds > 100)
                     {
                         stamp = System.DateTime.Now;
                         
@@ -427,9 +425,8 @@ namespace TalleZa
         /// <returns></returns>
         public int SetStreamingSmaplingRate(int rate)
         {
-            // Capped at 100 packets per second. A rate of zero would cause a divide by zero in the
-            // loop.
-            this.samplingRate =  Math.Min(rate, 100);
+            // Held between 1 and 100 packets per second, so the loop's gap never divides by zero.
+            this.samplingRate =  Math.Clamp(rate, 1, 100);
             return (int)this.samplingRate;
         }
 
@@ -450,6 +447,13 @@ namespace TalleZa
                 try
                 {
                     this._serialPort.Write(data, 0, data.Length);
+                }
+                catch(Exception e)
+                {
+                    // A write that times out or finds the port gone reports a failed send.
+                    LoggerService.LogError(e.Message);
+                    error = API_Error.BAD_COMMUNICATION;
+                    return false;
                 }
                 finally
                 {
@@ -834,7 +838,7 @@ namespace TalleZa
         /// <returns></returns>
         public string GetPort()
         {
-            return this._serialPort.ToString();
+            return this._serialPort.PortName;
         }
     }
 }

@@ -681,8 +681,9 @@ namespace TalleZa
         /// <returns></returns>
         private List<Setting> JsonToSettingsList(JsonObject obj, string objectName, out API_Error error)
         {
+            // A json not parsed yet, or one without an objectName object, gives an empty list.
             ValidationResult res = EvneRexAPI_ErrorHandler.Check(
-                new[] { obj.Count > 0 },
+                new[] { obj?.Count > 0 && obj[objectName] is JsonObject },
                 new[] { API_Error.JSON_NULL },
                 out error);
 
@@ -693,7 +694,6 @@ namespace TalleZa
 
             var settings = new List<Setting>();
 
-            // Throws if objectName is missing or not an object.
             var jsonObject = obj[objectName].AsObject();
 
             foreach (KeyValuePair<string, JsonNode> entry in jsonObject)
@@ -735,7 +735,7 @@ namespace TalleZa
 
             SettingTag[] postfixes = ParsePostfixes(entry.Key, out error);
             Setting? res2 = null;
-            switch (entry.Value.GetValueKind())
+            switch (entry.Value?.GetValueKind() ?? JsonValueKind.Null)
             {
                 case JsonValueKind.Array:
 
@@ -987,12 +987,9 @@ namespace TalleZa
                     extractedPostfixes.Add(lStrings[2]);
                     break;
                 default:
-                    // With five or more parts, tags are assumed to begin at part 3 after name and
-                    // unit, or at part 2 when the unit is empty, and the last part, after the
-                    // trailing '_', is skipped.
-                    int counter = 3;
-                    if (lStrings[1] == "") //used for fields with no unit -> add "none-"
-                        counter = 2;
+                    // Tags begin at part 2, after name and unit (empty or not), and the last part,
+                    // after the trailing '_', is skipped.
+                    int counter = 2;
                     for (int i = counter; i < lStrings.Length - 1; i++)
                         extractedPostfixes.Add(lStrings.ElementAt(i));
                     break;

@@ -11,7 +11,9 @@ public struct Packet
     /// <summary>
     /// Default size is 11 bytes per packet.
     /// </summary>
-    public Packet(int size = 11)
+    public Packet() : this(11) { }
+
+    public Packet(int size)
     {
         deltaTime = 0;
         content = new byte[size];

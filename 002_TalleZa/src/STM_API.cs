@@ -33,6 +33,12 @@ namespace TalleZa
 
         private bool _connectionDead;
 
+        /// <summary>
+        /// Set by Connect and cleared by Disconnect and ClosePort; a cancelled pinger restarts only
+        /// while it is set.
+        /// </summary>
+        private bool _keepAliveEnabled;
+
         System.Threading.CancellationTokenSource _tokenSource2;
         
         System.Threading.CancellationToken _ct;
@@ -127,6 +133,7 @@ namespace TalleZa
             }
 
             /* KEEP ALIVE SENDEN */
+            _keepAliveEnabled = keepAliveEnabled;
             if (keepAliveEnabled)
             {
                 StartKeepAlive();
@@ -154,6 +161,9 @@ namespace TalleZa
             _mutex.ReleaseMutex();
             // On a failed CLOSE, the result depends on whether the link was already marked dead.
             if(!DisconnectionCheck.IsValid) return _connectionDead;
+            // The device let go, so keep-alive stops for good.
+            _keepAliveEnabled = false;
+            CancelKeepAlive();
             return DisconnectionCheck.IsValid;
 
         }
@@ -252,7 +262,9 @@ namespace TalleZa
             }
             catch(OperationCanceledException ex){
                 LoggerService.LogMessage(LogLevel.Information, "OperationCanceledException thrown with message: " + ex.Message);
-                StartKeepAlive();
+                // A command's cancel pauses keep-alive, which resumes here; after Disconnect or
+                // ClosePort it stays stopped.
+                if (_keepAliveEnabled) StartKeepAlive();
             }
         }
 
@@ -275,7 +287,9 @@ namespace TalleZa
         public bool ClosePort(out API_Error error)
         {
             // CLOSE is only sent when the port is open. The port is closed either way, and the
-            // result of the close decides the return value.
+            // result of the close decides the return value. Keep-alive stops for good first.
+            _keepAliveEnabled = false;
+            CancelKeepAlive();
             var PortCheck = EvneRexAPI_ErrorHandler.Check(new bool[] { _genericCommunicationFunctions.IsPortOpen() }, new API_Error[] { API_Error.PORT_CLOSED });
 
             if (PortCheck.IsValid)

@@ -37,6 +37,7 @@ public class CommunicatorControllerTests : IDisposable
         Assert.False(_controller.SendCommand(Payload.SetStartOfRange, 1f));
         Assert.False(_controller.StartCalibration(Payload.StartCalibration, 5));
         Assert.False(_controller.TerminateConnection());
+        Assert.Equal("", _controller.GetJsonElementByPropertyName("FirmwareVersion"));
         Assert.Empty(_device.Commands);
     }
 

@@ -182,6 +182,12 @@ public class EvneRexApiTests : IDisposable
         Assert.InRange(BitConverter.ToSingle(packet.content, 4), 0f, 300f);
         Assert.True(BitConverter.ToBoolean(packet.content, 8));
         Assert.InRange(BitConverter.ToInt32(packet.content, 9), 0, 3000);
+
+        var withoutChannel = new GenericCommunicationFunctions("/dev/null", 8, true);
+        Assert.False(withoutChannel.StartRead(out error, CancellationToken.None));
+        Assert.Equal(API_Error.OBJECT_NULL, error);
+        Assert.Equal("/dev/null", withoutChannel.GetPort());
+        Assert.Equal(11, new Packet().content.Length);
     }
 
     [Theory]
@@ -204,6 +210,33 @@ public class EvneRexApiTests : IDisposable
         Assert.True(_api.ClosePort(DisconnectReason.ConnectionLost, out API_Error error));
         Assert.Equal(API_Error.CONNECTION_LOST, error);
         Assert.False(_api.IsPortOpen());
+    }
+
+    [Fact]
+    public void KeepAlive_StopsWhenThePortIsClosed()
+    {
+        Connect(keepAlive: true);
+        using var dead = new ManualResetEventSlim();
+        _api.ConnectionDead += (_, _) => dead.Set();
+        Thread.Sleep(500);
+        Assert.True(_api.StartStreaming(null, out API_Error error), error.ToString());
+        _api.StopStreaming();
+        _api.StopStreaming();
+        Assert.True(_api.ClosePort(DisconnectReason.ManualDisconnect, out error), error.ToString());
+
+        Assert.False(dead.Wait(TimeSpan.FromSeconds(7)));
+    }
+
+    [Fact]
+    public void Disconnect_FromAGoneDevice_FailsWithAnError()
+    {
+        Connect();
+        _device.Dispose();
+        Thread.Sleep(300);
+
+        Assert.False(_api.Disconnect(out API_Error error));
+        Assert.Equal(API_Error.BAD_COMMUNICATION, error);
+        Assert.True(_api.ClosePort(DisconnectReason.ConnectionLost, out error));
     }
 
     [Fact]

@@ -12,6 +12,7 @@ public class RuleTests
     [InlineData("Baudrate__dd_", new[] { SettingTag.Dropdown })]
     [InlineData("Gain_dB_v_", new[] { SettingTag.Visible })]
     [InlineData("Range__dd_h_", new[] { SettingTag.Dropdown, SettingTag.Hidden })]
+    [InlineData("Range_mm_dd_h_", new[] { SettingTag.Dropdown, SettingTag.Hidden })]
     public void ParsePostfixes_ReadsTagsAfterNameAndUnit(string name, SettingTag[] expected)
     {
         Assert.Equal(expected, new JsonManager().ParsePostfixes(name, out API_Error error));
@@ -43,12 +44,17 @@ public class RuleTests
         Assert.Equal(SettingCardinality.Array, tables["Distance_mm_"].SettingCardinality);
         Assert.Equal(5, tables["Distance_mm_"].Values.Length);
         Assert.Equal(1, json.GetNumberOfChannels());
+
+        Assert.True(json.String2JSON("""{"Commands":{},"Settings":{"A":1,"B":null},"Linearisation__h_":{"C":1}}""", out error), error.ToString());
+        Assert.Equal(["A"], json.GetSettingsList(out _).Select(s => s.Name));
     }
 
     [Fact]
-    public void Description_WithMalformedCommands_IsRejected()
+    public void Description_Malformed_IsRejected()
     {
         var json = new JsonManager();
+        Assert.False(json.String2JSON("""{"Commands":{},"Settings":{"A":1}}""", out API_Error missing));
+        Assert.Equal(API_Error.SETTING_MALFORMED, missing);
         Assert.False(json.String2JSON("""{"Commands":{"TEMP":"hot"},"Settings":{"A":1},"Linearisation__h_":{"B":1}}""", out API_Error error));
         Assert.Equal(API_Error.COMMAND_MALFORMED, error);
         Assert.False(json.String2JSON("{not json", out error));
@@ -92,7 +98,7 @@ public class RuleTests
         var json = new JsonManager();
         json.String2JSON(Description.Text, out _);
         Assert.Empty(json.JsonStringToSettingsList("""{"Settings":{"A":1}}""", "Other", out API_Error error));
-        Assert.Equal(API_Error.JSON_PARSING, error);
+        Assert.Equal(API_Error.SETTING_MALFORMED, error);
         Assert.Empty(json.JsonStringToSettingsList("", "Settings", out error));
         Assert.Equal(API_Error.JSON_NULL, error);
     }

@@ -78,6 +78,19 @@ public class StmApiTests : IDisposable
     }
 
     [Fact]
+    public void KeepAlive_StopsWhenThePortIsClosed()
+    {
+        Connect(keepAlive: true);
+        using var dead = new ManualResetEventSlim();
+        _api.ConnectionDead += (_, _) => dead.Set();
+        Thread.Sleep(500);
+        Assert.True(_api.SendCommand("TEMP", out API_Error error), error.ToString());
+        Assert.True(_api.ClosePort(out error), error.ToString());
+
+        Assert.False(dead.Wait(TimeSpan.FromSeconds(7)));
+    }
+
+    [Fact]
     public void DebugConnect_ReadsDebugTxt()
     {
         Assert.True(new STM_API("/dev/null").DebugConnect(out API_Error error), error.ToString());
