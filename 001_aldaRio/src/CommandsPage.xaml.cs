@@ -259,6 +259,7 @@ namespace aldaRio
             var grid = (Grid)_commandButtonGrids[_latestIndex];
             grid.Children.Remove(Checkmark);
             Checkmark.Visibility = Visibility.Collapsed;
+            ((DispatcherTimer)sender).Stop();
         }
 
         public void DisplayCross(object sender, EventArgs e)
@@ -266,6 +267,7 @@ namespace aldaRio
             var grid = (Grid)_commandButtonGrids[_latestIndex];
             grid.Children.Remove(Cross);
             Cross.Visibility = Visibility.Collapsed;
+            ((DispatcherTimer)sender).Stop();
         }
 
         /// <summary>

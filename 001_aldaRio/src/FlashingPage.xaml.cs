@@ -250,8 +250,8 @@ namespace aldaRio
                 }
             }
 
-            Process copyingProcess = CreateCopyingProcess(SetUpCopyingScript());
-            Process flashingProcess = CreateSTMTool(SetUpFlashingScript());
+            using Process copyingProcess = CreateCopyingProcess(SetUpCopyingScript());
+            using Process flashingProcess = CreateSTMTool(SetUpFlashingScript());
 
             Stopwatch stopwatch = new Stopwatch();
             SetOutputDataReceived(flashingProcess, stopwatch);
@@ -274,9 +274,9 @@ namespace aldaRio
                     Trace.WriteLine(copyingProcess.StandardError);
                     Trace.WriteLine(copyingProcess.StandardOutput);
 
-                    // Exit codes 0 to 7 are treated as success, and 8 or higher as failure.
-                    // Flashing starts only when the copy succeeded.
-                    if (copyingProcess.ExitCode < 8) 
+                    // PowerShell exits with 0 on success and 1 when the copy failed. Flashing
+                    // starts only when the copy succeeded.
+                    if (copyingProcess.ExitCode == 0) 
                     {
                         stopwatch.Restart();
                         flashingProcess.Start();
@@ -285,14 +285,20 @@ namespace aldaRio
                     } 
                     else 
                     {
-                        // This call runs inside Task.Run, off the UI thread.
-                        AppendColoredText(FlashingProcessConsole, "File can not be accessed\n", Colors.Red, false);
+                        // This runs inside Task.Run, off the UI thread, so the console is written
+                        // through the dispatcher.
+                        Dispatcher.Invoke(() => AppendColoredText(FlashingProcessConsole, "File can not be accessed\n", Colors.Red, false));
                     }
                 });
 
-                // Whichever finishes first wins. On timeout the flashing task keeps running and is
-                // not cancelled here.
+                // Whichever finishes first wins. On timeout the copy and the programmer are
+                // stopped, so neither runs on after the UI is unlocked and the copy is deleted.
                 var completedTask = await Task.WhenAny(processTask, Task.Delay(timeout));
+                if (!ReferenceEquals(completedTask, processTask))
+                {
+                    foreach (Process process in new[] { copyingProcess, flashingProcess })
+                        try { process.Kill(); } catch (InvalidOperationException) { }
+                }
 
                 Dispatcher.Invoke(() =>
                 {
@@ -321,7 +327,7 @@ namespace aldaRio
 
             // The working copy is removed after every attempt that gets this far, whether the run
             // succeeded or failed.
-            Process deletingProcess = CreateDeletingProcess();
+            using Process deletingProcess = CreateDeletingProcess();
             deletingProcess.Start();
             deletingProcess.WaitForExit();
         }
@@ -390,7 +396,7 @@ namespace aldaRio
                     StartInfo = new ProcessStartInfo
                     {
                         FileName = "C:\\Program Files\\STMicroelectronics\\STM32Cube\\STM32CubeProgrammer\\bin\\STM32_Programmer_CLI.exe",
-                        Arguments = "/c " + cmdToExec,
+                        Arguments = cmdToExec,
                         RedirectStandardOutput = true,
                         UseShellExecute = false,
                         CreateNoWindow = true
@@ -415,9 +421,10 @@ namespace aldaRio
                     // before touching the controls and commandCounter.
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        // commandCounter indexes the full flashingCommands list, including
-                        // disabled entries. It advances by one for each accepted response.
-                        var accepted = flashingCommands[commandCounter].EvaluateResponse(args.Data);
+                        // commandCounter indexes the enabled commands, the ones sent. It advances by
+                        // one for each accepted response; lines after the last one are only shown.
+                        var enabledCommands = flashingCommands.Where(command => command.Enabled).ToList();
+                        var accepted = commandCounter < enabledCommands.Count ? enabledCommands[commandCounter].EvaluateResponse(args.Data) : 0;
                         if (accepted > 0)
                         {
                             commandCounter += 1;
@@ -862,13 +869,12 @@ namespace aldaRio
                                     File.Delete(oldPath);
                             }
 
-                            // Expected location of the downloaded asset, so it can be added to the
-                            // recent list. The result of the download is not checked before the
-                            // path is added.
+                            // Expected location of the downloaded asset, added to the recent list
+                            // once the download succeeded.
                             string path = firmwareDirectory + "\\" + upstreamVersion[key].asset.Name;
                             // And Download Asset
                             bool success = await connector.DownloadAsset(upstreamVersion[key].asset, "zenvivia-dev", "EvneRex-Firmware", firmwareDirectory);
-                            if (!_recentBinariesObservable.Contains(path))
+                            if (success && !_recentBinariesObservable.Contains(path))
                             {
                                 _recentBinariesObservable.Insert(0, path);
                             }
@@ -908,11 +914,13 @@ namespace aldaRio
             {
                 string tmpPath = ParseVersionNumber(Path.GetFileName(asset.Name));
                 string category = (Path.GetFileName(asset.Name).ToLower().Contains("isc")) ? "ISC" : "EvneRex";
-                // One entry per category, and the last matching file wins. The order of
-                // enumeration, not the version, decides which entry is kept.
+                // One entry per category: the newest version is kept.
+                Version version = new Version(tmpPath.Split('.'));
+                if (versionHistory.TryGetValue(category, out GithubReleaseFile kept) && !version.IsNewerThan(kept.version))
+                    continue;
                 versionHistory[category] = new GithubReleaseFile()
                 {
-                    version = new Version(tmpPath.Split('.')),
+                    version = version,
                     path = Path.Combine(firmwareDirectory, asset.Name),
                     asset = asset
                 };
@@ -925,11 +933,17 @@ namespace aldaRio
             Dictionary<string, GithubReleaseFile> versionHistory = new Dictionary<string, GithubReleaseFile>();
             foreach (var path in files)
             {
+                // A file on disk with no 'V' version is not taken for a firmware, so it is never
+                // replaced or deleted as an old one.
+                if (!Path.GetFileName(path).Contains('V')) continue;
                 string tmpPath = ParseVersionNumber(Path.GetFileName(path));
                 string category = (Path.GetFileName(path).ToLower().Contains("isc")) ? "ISC" : "EvneRex";
+                Version version = new Version(tmpPath.Split('.'));
+                if (versionHistory.TryGetValue(category, out GithubReleaseFile kept) && !version.IsNewerThan(kept.version))
+                    continue;
                 versionHistory[category] = new GithubReleaseFile()
                 {
-                    version = new Version(tmpPath.Split('.')),
+                    version = version,
                     path = Path.Combine(firmwareDirectory, path)
                 };
             }
@@ -940,17 +954,17 @@ namespace aldaRio
         {
             // Starts five characters from the end to skip the ".elf" extension, then walks
             // backwards until the first 'V'. Example: "fw_V1.2.3.elf" has length 13, index 8 is
-            // '3', and the loop collects "1.2.3". A name with no 'V' before the extension runs the
-            // index below zero and throws.
+            // '3', and the loop collects "1.2.3". A name with no 'V' before the extension gives
+            // version "0".
             int index = fileName.Length - 5;
             string version = "";
             // The comparison is case-sensitive, so a lowercase 'v' does not end the scan.
-            while (fileName[index] != 'V')
+            while (index >= 0 && fileName[index] != 'V')
             {
                 version = fileName[index] + version;
                 index -= 1;
             }
-            return version;
+            return index < 0 ? "0" : version;
         }
 
         private FlashableDevice GetDeviceFromFirmware(string firmware)

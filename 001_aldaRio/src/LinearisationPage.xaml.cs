@@ -42,9 +42,10 @@ public partial class LinearisationPage : Page, IChannelBasedPage
         _evneRexAPI = evneRexAPI;
         this.channel = channel;
         InitializeComponent();
-        // A load error is ignored here, and PopulateTable then still runs with whatever tables
-        // were returned.
+        // A load error is shown, and PopulateTable then still runs with whatever tables were
+        // returned.
         LoadLinearisationTables(out API_Error e);
+        Utilities.DisplayErrorMessage(e);
 
         PopulateTable();
         SetUpButtonBindings();
@@ -57,7 +58,7 @@ public partial class LinearisationPage : Page, IChannelBasedPage
 
     /// <summary>
     /// A settings change only sets a flag; reloading waits until the page is shown again, and each
-    /// reload inserts another table into the grid at index 0.
+    /// reload replaces the table in the grid.
     /// </summary>
     private void LinearisationPage_Loaded(object sender, RoutedEventArgs e)
     {
@@ -111,6 +112,8 @@ public partial class LinearisationPage : Page, IChannelBasedPage
             
         }
 
+        foreach (SettingsTable oldTable in parentGrid.Children.OfType<SettingsTable>().ToList())
+            parentGrid.Children.Remove(oldTable);
         parentGrid.Children.Insert(0, dataGrid);
         dataGrid.SettingsListDataGrid.ItemsSource = _settings;
         
@@ -269,6 +272,9 @@ public partial class LinearisationPage : Page, IChannelBasedPage
     {
         _haveSettingsChanged = true;
         Utilities.UncachePage(this);
+        // An uncached page is built anew on the next visit, so this one lets go of the API.
+        _evneRexAPI.HaveSettingsChangedEvent -= RefreshLinearisationTable;
+        _evneRexAPI.HaveSettingsChangedEvent -= _evneRexAPI_HaveSettingsChangedEvent;
 
 
     }

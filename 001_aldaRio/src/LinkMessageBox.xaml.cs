@@ -7,7 +7,7 @@ namespace aldaRio {
     public partial class LinkMessageBox : Window {
 
         private static readonly Regex UrlRegex = new Regex(
-            @"https?://[^\s]+",
+            @"https?://[^\s]+(?<![.,)])",
             RegexOptions.IgnoreCase | RegexOptions.Compiled
         );
 
@@ -37,7 +37,7 @@ namespace aldaRio {
 
                 string url = match.Value;
                 var link = new Hyperlink(new Run(url)) {
-                    NavigateUri = new Uri(url)
+                    NavigateUri = Uri.TryCreate(url, UriKind.Absolute, out Uri uri) ? uri : null
                 };
                 link.RequestNavigate += Hyperlink_RequestNavigate;
                 MessageText.Inlines.Add(link);

@@ -433,13 +433,13 @@ namespace aldaRio
         private void OnClose()
         { 
             var result = EvneRexAPI_ErrorHandler.Check(new[] { _evneRexAPI != null }, new[] { API_Error.OBJECT_NULL });
-            // Disconnect is used when the link is up or the port is open. The else branch is
-            // reached only when neither is true, so ClosePort never runs from here.
+            // Disconnect is used when the link is up or the port is open; then a port still open
+            // is closed.
             if (result.IsValid && (_connected || _evneRexAPI.IsPortOpen()))
             {
                 _evneRexAPI.Disconnect(out _);
             }
-            else if (result.IsValid && _evneRexAPI.IsPortOpen())
+            if (result.IsValid && _evneRexAPI.IsPortOpen())
             {
                 _evneRexAPI.ClosePort(DisconnectReason.ManualDisconnect, out _);
             }

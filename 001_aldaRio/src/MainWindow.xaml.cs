@@ -40,12 +40,10 @@ namespace aldaRio
         }
 
         /// <summary>
-        /// Window_Closing also fires from the Closing event, so the close command can run twice on
-        /// this path.
+        /// Window_Closing runs from the Closing event that Close raises.
         /// </summary>
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
-            Window_Closing();
             this.Close();
         }
 

@@ -84,6 +84,8 @@ namespace aldaRio
         {
             if (data.Contains("Error"))
             {
+                // Reset so a later run matches from the first reply again.
+                _lastResponseReceived = 0;
                 return -1;
             }
             // No expected replies means any non-error data completes the command.

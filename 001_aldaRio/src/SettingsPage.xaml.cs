@@ -174,10 +174,11 @@ namespace aldaRio
                 }
 
                 // The Array setting is replaced as a whole with a new Setting rather than
-                // edited in place. Any other list still holding the old instance, such as
-                // _settingsToSave, keeps the old values. The new SelectedItem is the first value
-                // of the list.
+                // edited in place, in _settingsToSave too when it is ticked for saving. The new
+                // SelectedItem is the first value of the list.
                 Setting update2 = new Setting(_settingsObservable[index - update.Index].Name, valueList.ToArray(), _settings[FoundIndex].Tags, SettingCardinality.Array, valueList[0]);
+                int saveIndex = _settingsToSave.IndexOf(_settings[FoundIndex]);
+                if (saveIndex > -1) { _settingsToSave[saveIndex] = update2; }
                 _settings[FoundIndex] = update2;
             }
 
@@ -279,8 +280,12 @@ namespace aldaRio
             if (error != API_Error.NO_ERROR) 
             { 
                 Utilities.DisplayErrorMessage(error);
-                // This early return leaves the UI blocked, the table disabled and the spinner
-                // running.
+                // Nothing is sent; the UI, the table and the spinner are released as after a
+                // failed send.
+                unblockUI();
+                EnableButtons();
+                DisplayCrossAnimation();
+                SettingsListDataGrid.IsEnabled = true;
                 return; 
             }
 
@@ -355,9 +360,8 @@ namespace aldaRio
             List<int> NotEqualSettings = UpdateSettingsObservable(out error);
             Utilities.DisplayErrorMessage(error);
             SettingsListDataGrid.ItemsSource = _settingsObservable;
-            // The handler is added again on every rebuild, so ComboBox_SelectionChanged runs once
-            // for each earlier call. Later calls find SelectedItem already changed and return
-            // early.
+            // The handler is removed before it is added, so a rebuild leaves it attached once.
+            SettingsListDataGrid.SelectionChanged -= ComboBox_SelectionChanged;
             SettingsListDataGrid.SelectionChanged += new SelectionChangedEventHandler(ComboBox_SelectionChanged);
 
             foreach (DataGridColumn column in SettingsListDataGrid.Columns)
@@ -646,11 +650,15 @@ namespace aldaRio
         public void DisplayCheckmark(Object sender, EventArgs e)
         {
             Checkmark.Visibility = Visibility.Hidden;
+            _timer.Stop();
+            _timer.Tick -= DisplayCheckmark;
         }
 
         public void DisplayCross(Object sender, EventArgs e)
         {
             Cross.Visibility = Visibility.Hidden;
+            _timer.Stop();
+            _timer.Tick -= DisplayCross;
         }
 
         private void StartLoadingAnimation()
@@ -673,9 +681,8 @@ namespace aldaRio
         {
             StopLoadingAnimation();
             Checkmark.Visibility = Visibility.Visible;
-            // A new handler is added on every call, and neither the timer nor the handlers are
-            // removed. Because StartLoadingAnimation stops the timer, the marks are hidden only on
-            // the next run.
+            // The tick hides the mark, stops the timer and removes its handler. When
+            // StartLoadingAnimation stops the timer first, the handler goes on the next tick.
             _timer.Tick += new EventHandler(DisplayCheckmark);
             _timer.Start();
         }
@@ -862,6 +869,7 @@ namespace aldaRio
                 // Device-side changes signalled while the page was cached are applied here, the
                 // next time it loads.
                 UpdateSettingsObservable(out error);
+                SettingsListDataGrid.ItemsSource = _settingsObservable;
                 _haveSettingsChanged = false;
                 Utilities.DisplayErrorMessage(error);
             }
@@ -888,6 +896,8 @@ namespace aldaRio
         {
             _haveSettingsChanged = true;
             Utilities.UncachePage(this);
+            // An uncached page is built anew on the next visit, so this one lets go of the API.
+            _evneRexAPI.HaveSettingsChangedEvent -= _evneRexAPI_HaveSettingsChangedEvent;
         }
     }
 }

@@ -129,6 +129,9 @@ namespace aldaRio {
 
             else {
                 LoggerService.LogError(EvneRexAPI_ErrorHandler.GetDescription(error));
+                // Nothing streams, so the plot reader stops and the controls come back.
+                LivePlottingViewModel.IsReading = false;
+                ChangeUIForStreaming(false);
             }
         }
 

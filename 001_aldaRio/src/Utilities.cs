@@ -44,8 +44,9 @@ namespace aldaRio
             else if(value is double)
             {
                 double doubleValue = (double)value;
-                // Guarantees a decimal point so whole numbers show as e.g. "3.0" instead of "3".
-                return ((doubleValue.ToString() ?? "").Contains('.') ? doubleValue.ToString() : doubleValue.ToString() + ".0");
+                // Guarantees a decimal point so whole numbers show as e.g. "3.0" instead of "3"; a
+                // number that has the culture's decimal separator already is shown as it is.
+                return ((doubleValue.ToString() ?? "").Contains(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) ? doubleValue.ToString() : doubleValue.ToString() + ".0");
             }
             else if(value as string == "")
             {
@@ -116,8 +117,8 @@ namespace aldaRio
                         if (input[i + 1] >= 'A' && input[i+1] <= 'Z')
                         {
                             // A capital followed by another capital stays joined as an acronym
-                            // unless it follows a digit.
-                            if (i > 0 && IsNumber(input[i - 1]))
+                            // unless it follows a digit or a lowercase letter.
+                            if (i > 0 && (IsNumber(input[i - 1]) || (input[i - 1] >= 'a' && input[i - 1] <= 'z')))
                                 result += " " + input[i];
                             else
                                 result += input[i];

@@ -185,6 +185,7 @@ namespace aldaRio {
                         // Unsubscribed before the port closes, so closing cannot raise
                         // ConnectionDead again for this instance.
                         _evneRexAPI.ConnectionDead -= OnConnectionDied;
+                        _connected = false;
 
                         Utilities.DisplayErrorMessage(error);
 
@@ -218,12 +219,12 @@ namespace aldaRio {
 
             if(EvneRexAPI_ErrorHandler.Check([_evneRexAPI != null], [EvneRexError.OBJECT_NULL]).IsValid) {
 
-                // The else-if below can never run, because any case where the port is open is
-                // already taken by this first branch.
+                // The device is told first, then a port still open is closed.
                 if(_connected || _evneRexAPI.IsPortOpen()) {
 
                     _evneRexAPI.Disconnect(out error);
-                } else if(_evneRexAPI.IsPortOpen()) {
+                }
+                if(_evneRexAPI.IsPortOpen()) {
 
                     _evneRexAPI.ClosePort(DisconnectReason.ManualDisconnect, out error);
                 }
@@ -584,6 +585,12 @@ namespace aldaRio {
         private void DebugSwitch_Checked(object sender, RoutedEventArgs e) {
 
             _debug = true;
+
+            // A connection already open lets go of its port before it is replaced.
+            if(_evneRexAPI != null) {
+                _evneRexAPI.ConnectionDead -= OnConnectionDied;
+                _evneRexAPI.ClosePort(DisconnectReason.ManualDisconnect, out EvneRexError _);
+            }
 
             // Debug mode uses a fixed port and skips the normal connect path; the error from
             // DebugConnect is not checked.
