@@ -134,7 +134,8 @@ namespace TalleZa
 
                     LoggerService.LogMessage(LogLevel.Information, "Port is open: " + this._serialPort.IsOpen);
                 }
-            // If exception thrown, port is closed (if it opened before the failure), hence port stays in the closed state
+            // If exception thrown, a port that opened before the failure is closed, hence port
+            // stays in the closed state
                 catch(Exception)
                 {
                     this._serialPort.Close();
