@@ -40,9 +40,10 @@ public sealed class EvneRexDevice : IDisposable
     {
         _description = description;
         _master = posix_openpt(O_RDWR | O_NOCTTY);
-        if (_master < 0 || grantpt(_master) != 0 || unlockpt(_master) != 0)
+        var name = new byte[128];
+        if (_master < 0 || grantpt(_master) != 0 || unlockpt(_master) != 0 || ptsname_r(_master, name, name.Length) != 0)
             throw new IOException("No pseudo-terminal: errno " + Marshal.GetLastWin32Error());
-        PortPath = Marshal.PtrToStringAnsi(ptsname(_master))!;
+        PortPath = Encoding.ASCII.GetString(name, 0, Array.IndexOf(name, (byte)0));
         // The device keeps its own end of the slave open, raw, so that the library can close the
         // port and open it again without the terminal hanging up.
         _slave = open(PortPath, O_RDWR | O_NOCTTY);
@@ -172,7 +173,7 @@ public sealed class EvneRexDevice : IDisposable
     [DllImport("libc", SetLastError = true)] private static extern int posix_openpt(int flags);
     [DllImport("libc", SetLastError = true)] private static extern int grantpt(int fd);
     [DllImport("libc", SetLastError = true)] private static extern int unlockpt(int fd);
-    [DllImport("libc", SetLastError = true)] private static extern IntPtr ptsname(int fd);
+    [DllImport("libc", SetLastError = true)] private static extern int ptsname_r(int fd, byte[] buffer, nint length);
     [DllImport("libc", SetLastError = true)] private static extern int open(string path, int flags);
     [DllImport("libc", SetLastError = true)] private static extern int close(int fd);
     [DllImport("libc", SetLastError = true)] private static extern nint read(int fd, byte[] buffer, nint count);
