@@ -121,9 +121,9 @@ public class EvneRexAPI
             return false;
         }
 
-        // 7 is the reply byte accepted as a live answer; the keep-alive loop checks the same
-        // value.
-        var responseCheck = EvneRexAPI_ErrorHandler.Check([buffer[0] == 7], [API_Error.WRONG_BYTES]);
+        // The KEEP_ALIVE byte is the reply accepted as a live answer; the keep-alive loop checks
+        // the same value.
+        var responseCheck = EvneRexAPI_ErrorHandler.Check([buffer[0] == (byte)OPCode.KEEP_ALIVE], [API_Error.WRONG_BYTES]);
         if (!responseCheck.IsValid)
         {
             error = responseCheck.Errors.FirstOrDefault(API_Error.DEFAULT);
@@ -526,7 +526,7 @@ public class EvneRexAPI
                     }
                 }
 
-                if (buffer[0] != 7)
+                if (buffer[0] != (byte)OPCode.KEEP_ALIVE)
                 {
                     if (count < 3)
                     {
@@ -735,7 +735,7 @@ public class EvneRexAPI
 
     public Dictionary<string, StreamingDataPacket> GetStreamingDictionary(out API_Error error)
     {
-        return _genericCommunicationFunctions.GetStreamingoDictionary(out error);
+        return _genericCommunicationFunctions.GetStreamingDictionary(out error);
     }
 
     public int GetNumberOfChannels()

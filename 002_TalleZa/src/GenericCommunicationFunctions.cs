@@ -473,9 +473,7 @@ namespace TalleZa
         public bool SendOPcode(OPCode opc, out API_Error error)
         {
             // Opcode frames are three bytes: the code followed by a zero little-endian length.
-            bool transmissionSuccess = SendData(new byte[3] { (byte)opc, 00, 00},out error);
-
-            return transmissionSuccess;
+            return SendData(new byte[3] { (byte)opc, 00, 00},out error);
         }
         /// <summary>
         /// Sends a normal command without params. It writes a packet of 4 bytes in memory: OpCode = 5,LengthLow =1,LengthHigh = 0,Command 
@@ -485,8 +483,7 @@ namespace TalleZa
         /// <returns></returns>
         public bool SendCommand(byte command, out API_Error error)
         {
-            bool transmissionSucces =  SendData(new byte[4] { 05,01,00, command }, out error);
-            return transmissionSucces;
+            return SendData(new byte[4] { (byte)OPCode.COMMAND,01,00, command }, out error);
         }
         /// <summary>
         /// Sends a command with a float as a parameter. Prepares the packet and sends it by concatenation
@@ -500,11 +497,10 @@ namespace TalleZa
             byte[] bytes = BitConverter.GetBytes(value);
             // Header length byte = command byte + 4 float bytes = 5; the float is sent in machine
             // byte order, which is little-endian on usual platforms.
-            byte[] packetHeader = {05, (byte)(1+bytes.Length),00,command};
+            byte[] packetHeader = {(byte)OPCode.COMMAND, (byte)(1+bytes.Length),00,command};
             byte[] finalPacket = packetHeader.Concat(bytes).ToArray();
 
-            bool transmissionSucces =  SendData(finalPacket, out error);
-            return transmissionSucces;
+            return SendData(finalPacket, out error);
         }
         /// <summary>
         /// Generic method to send json when no validation check is needed to be performed. As fater as I'm aware this should never be used.
@@ -525,8 +521,7 @@ namespace TalleZa
             byte[] packetHeader = {(byte)OPCode.SEND_JSON,(byte)(bytes.Length & 0xFF),(byte)((bytes.Length >> 8) & 0xFF)};
             byte[] finalPacket = packetHeader.Concat(bytes).ToArray();
 
-            bool transmissionSucces =  SendData(finalPacket, out error);
-            return transmissionSucces;
+            return SendData(finalPacket, out error);
         }
         /// <summary>
         /// Method to send current js0n to sensor
@@ -560,21 +555,21 @@ namespace TalleZa
             if(error == API_Error.NO_ERROR)
                 switch(buffer[0])
                 {
-                    // Type 2 and type 8 both carry a length, and success means the length is
-                    // positive; type 0xFE is accepted with no payload.
-                    case 2 :
+                    // SEND_JSON and STREAM_PACKET both carry a length, and success means the length
+                    // is positive; ACCEPT comes with no payload.
+                    case (byte)OPCode.SEND_JSON :
                         lengthOfJSON = CheckACK(buffer, out error);
                         return (lengthOfJSON > 0);
-                    case 0xFE :
+                    case (byte)OPCode.ACCEPT :
                         lengthOfJSON = 0;
                         return true;
-                    // Type 6 means the sensor refused the request and is reported as
+                    // DENY means the sensor refused the request and is reported as
                     // REQUEST_DENIED.
-                    case 6 :
+                    case (byte)OPCode.DENY :
                         lengthOfJSON = 0;
                         error = API_Error.REQUEST_DENIED;
                         return false;
-                    case 8 :
+                    case (byte)OPCode.STREAM_PACKET :
                         lengthOfJSON = CheckACK(buffer, out error);
                         return (lengthOfJSON > 0);
                     default:
@@ -685,7 +680,7 @@ namespace TalleZa
         /// </summary>
         /// <param name="error"></param>
         /// <returns></returns>
-        public Dictionary<string, StreamingDataPacket> GetStreamingoDictionary(out API_Error error)
+        public Dictionary<string, StreamingDataPacket> GetStreamingDictionary(out API_Error error)
         {
             return _jsonManager.GetStreamingDictionary(out error);
         }

@@ -307,9 +307,9 @@ namespace TalleZa
                 for (int i = 0; i < tempStreaminfo.Count; i++)
                 {
                     // Indexing a JsonObject by int reads its i-th property in document order.
-                    JsonObject streamElemnt = tempStreaminfo[i].AsObject();
+                    JsonObject streamElement = tempStreaminfo[i].AsObject();
 
-                    if (streamElemnt == null)
+                    if (streamElement == null)
                     {
                         continue;
                     }
@@ -320,15 +320,15 @@ namespace TalleZa
 
                     // Fields inside each stream element carry its 1-based position in their key,
                     // e.g. the third element must use "name3", "unit3" and "type3".
-                    if (streamElemnt.TryGetPropertyValue("name" + (i + 1).ToString(), out JsonNode? value))
+                    if (streamElement.TryGetPropertyValue("name" + (i + 1).ToString(), out JsonNode? value))
                     {
                         itemName = value.GetValue<string>();
                     }
-                    if (streamElemnt.TryGetPropertyValue("unit" + (i + 1).ToString(), out JsonNode? valu))
+                    if (streamElement.TryGetPropertyValue("unit" + (i + 1).ToString(), out JsonNode? valu))
                     {
                         itemUnit = valu.GetValue<string>();
                     }
-                    if (streamElemnt.TryGetPropertyValue("type" + (i + 1).ToString(), out JsonNode? v))
+                    if (streamElement.TryGetPropertyValue("type" + (i + 1).ToString(), out JsonNode? v))
                     {
                         itemType = v.GetValue<string>();
 
@@ -734,7 +734,7 @@ namespace TalleZa
             }
 
             SettingTag[] postfixes = ParsePostfixes(entry.Key, out error);
-            Setting? res2 = null;
+            Setting? setting = null;
             switch (entry.Value?.GetValueKind() ?? JsonValueKind.Null)
             {
                 case JsonValueKind.Array:
@@ -754,11 +754,11 @@ namespace TalleZa
                             {
                                 // The first array entry becomes the initial selected item for both
                                 // dropdowns and plain arrays.
-                                res2 = new Setting(entry.Key, numberArray.Select(d => (object)d).ToArray(), postfixes, SettingCardinality.Dropdown, numberArray[0]);
+                                setting = new Setting(entry.Key, numberArray.Select(d => (object)d).ToArray(), postfixes, SettingCardinality.Dropdown, numberArray[0]);
                             }
                             else
                             {
-                                res2 = new Setting(entry.Key, numberArray.Select(d => (object)d).ToArray(), postfixes, SettingCardinality.Array, numberArray[0]);
+                                setting = new Setting(entry.Key, numberArray.Select(d => (object)d).ToArray(), postfixes, SettingCardinality.Array, numberArray[0]);
                             }
                             break;
 
@@ -771,11 +771,11 @@ namespace TalleZa
                             }
                             if (postfixes.Contains(SettingTag.Dropdown))
                             {
-                                res2 = new Setting(entry.Key, strings, postfixes, SettingCardinality.Dropdown, strings[0]);
+                                setting = new Setting(entry.Key, strings, postfixes, SettingCardinality.Dropdown, strings[0]);
                             }
                             else
                             {
-                                res2 = new Setting(entry.Key, strings, postfixes, SettingCardinality.Array, strings[0]);
+                                setting = new Setting(entry.Key, strings, postfixes, SettingCardinality.Array, strings[0]);
                             }
                             break;
                         default:
@@ -786,19 +786,19 @@ namespace TalleZa
                     break;
                 case JsonValueKind.Number:
                     var numeric = JsonSerializer.Deserialize<double>(entry.Value.AsValue());
-                    res2 = new Setting(entry.Key, [numeric], postfixes, SettingCardinality.Singular, null);
+                    setting = new Setting(entry.Key, [numeric], postfixes, SettingCardinality.Singular, null);
                     break;
                 case JsonValueKind.True:
                     // A bool becomes a two-entry dropdown whose first value and selected item is
                     // the value received.
-                    res2 = new Setting(entry.Key, [true, false], postfixes, SettingCardinality.Dropdown, true);
+                    setting = new Setting(entry.Key, [true, false], postfixes, SettingCardinality.Dropdown, true);
                     break;
                 case JsonValueKind.False:
-                    res2 = new Setting(entry.Key, [false, true], postfixes, SettingCardinality.Dropdown, false);
+                    setting = new Setting(entry.Key, [false, true], postfixes, SettingCardinality.Dropdown, false);
                     break;
                 //Should handle the odd "Info": {Name : placeholder case"
                 case JsonValueKind.String:
-                    res2 = new Setting(entry.Key, [entry.Value.ToString()], postfixes, SettingCardinality.Singular, null);
+                    setting = new Setting(entry.Key, [entry.Value.ToString()], postfixes, SettingCardinality.Singular, null);
                     break;
                 // Null, object and other kinds return a null setting, which JsonToSettingsList
                 // drops without failing.
@@ -808,7 +808,7 @@ namespace TalleZa
                     break;
             }
 
-            return res2;
+            return setting;
         }
 
         /// <summary>
@@ -976,22 +976,21 @@ namespace TalleZa
 
             // Key names are split on '_' to read tags, e.g. "measurementRange__h_" gives
             // ["measurementRange", "", "h", ""], four parts, so the tag is part 2, "h".
-            string[] lStrings = SettingName.Split("_");
+            string[] parts = SettingName.Split("_");
 
-            switch (lStrings.Length)
+            switch (parts.Length)
             {
                 // A key without '_' has no tags and yields an empty array.
                 case 1:
                     break;
                 case 4:
-                    extractedPostfixes.Add(lStrings[2]);
+                    extractedPostfixes.Add(parts[2]);
                     break;
                 default:
                     // Tags begin at part 2, after name and unit (empty or not), and the last part,
                     // after the trailing '_', is skipped.
-                    int counter = 2;
-                    for (int i = counter; i < lStrings.Length - 1; i++)
-                        extractedPostfixes.Add(lStrings.ElementAt(i));
+                    for (int i = 2; i < parts.Length - 1; i++)
+                        extractedPostfixes.Add(parts.ElementAt(i));
                     break;
             }
 

@@ -39,7 +39,7 @@ namespace TalleZa
         /// </summary>
         private bool _keepAliveEnabled;
 
-        System.Threading.CancellationTokenSource _tokenSource2;
+        System.Threading.CancellationTokenSource _keepAliveTokenSource;
         
         System.Threading.CancellationToken _ct;
 
@@ -173,18 +173,18 @@ namespace TalleZa
         /// </summary>
         private void StartKeepAlive()
         {
-            _tokenSource2 = new System.Threading.CancellationTokenSource();
-            _ct = _tokenSource2.Token;
+            _keepAliveTokenSource = new System.Threading.CancellationTokenSource();
+            _ct = _keepAliveTokenSource.Token;
 
             // Start keep-alive task
-             System.Threading.Tasks.Task.Run(() => this.SendKeepAlive(),_tokenSource2.Token);
+             System.Threading.Tasks.Task.Run(() => this.SendKeepAlive(),_keepAliveTokenSource.Token);
         }
 
         private void CancelKeepAlive()
         {
-            if (_tokenSource2 != null)
+            if (_keepAliveTokenSource != null)
             {
-                _tokenSource2.Cancel();
+                _keepAliveTokenSource.Cancel();
             }
         }
         /// <summary>
@@ -212,8 +212,7 @@ namespace TalleZa
 
                         byte[] keepAliveResults = _genericCommunicationFunctions.ReadNBytes(3, out API_Error readError);
 
-                        // Compares against 0, which is API_Error.NO_ERROR.
-                        if(readError != 0)
+                        if(readError != API_Error.NO_ERROR)
                         {
                             _mutex.ReleaseMutex();
                             ConnectionDied();
