@@ -141,7 +141,7 @@ namespace aldaRio
                     {
                         // The tool flashes the copy placed in the working directory, not the
                         // original selected file. The copying step must therefore finish first.
-                        command.Paramater = "\"" + workingDirectory + "\\" + Path.GetFileName(firmwarePath) + "\" ";
+                        command.Parameter = "\"" + workingDirectory + "\\" + Path.GetFileName(firmwarePath) + "\" ";
                     }
                     else if (command.Command == "-w32")
                     {
@@ -149,11 +149,11 @@ namespace aldaRio
                         // 1234 gives "4D2", so the argument becomes "0x080FFFF0 0x4D2". Parse
                         // throws if the text is empty or greater than UInt32.MaxValue.
                         string hexValue = UInt32.Parse(SerialNumberTextBox.Text).ToString("X");
-                        command.Paramater = "0x080FFFF0 0x" + hexValue + " ";
+                        command.Parameter = "0x080FFFF0 0x" + hexValue + " ";
                     }
                     else if (command.Command.Contains("del"))
                     {
-                        command.Paramater = workingDirectory + "\\" + Path.GetFileName(firmwarePath)
+                        command.Parameter = workingDirectory + "\\" + Path.GetFileName(firmwarePath)
                                         + "\"  /s /q ";
                     }
                     powershellCommand += command.GetCommand();

@@ -31,7 +31,7 @@ public partial class LinearisationPage : Page, IChannelBasedPage
     private readonly bool _inHouse = false;
 
     private bool _haveSettingsChanged = false;
-    private bool _havsLinearisationDataChanged;
+    private bool _hasLinearisationDataChanged;
 
     /// <summary>
     /// Order matters: channel must be set before loading tables, and InitializeComponent must run
@@ -257,12 +257,12 @@ public partial class LinearisationPage : Page, IChannelBasedPage
     private void SetUpButtonBindings()
     {
         BindingOperations.ClearBinding(UpdateButton, Button.CommandProperty);
-        Binding tSettCommitButtonCommand = new Binding("UpdateCommand") { Source = this };
-        UpdateButton.SetBinding(Button.CommandProperty, tSettCommitButtonCommand);
+        Binding updateBinding = new Binding("UpdateCommand") { Source = this };
+        UpdateButton.SetBinding(Button.CommandProperty, updateBinding);
 
         BindingOperations.ClearBinding(LoadFromDiskButton, Button.CommandProperty);
-        Binding tLoadButtonCommand = new Binding("LoadCommand") { Source = this };
-        LoadFromDiskButton.SetBinding(Button.CommandProperty, tLoadButtonCommand);
+        Binding loadBinding = new Binding("LoadCommand") { Source = this };
+        LoadFromDiskButton.SetBinding(Button.CommandProperty, loadBinding);
     }
 
     /// <summary>
@@ -285,7 +285,7 @@ public partial class LinearisationPage : Page, IChannelBasedPage
     /// </summary>
     private void RefreshLinearisationTable(object sender, EventArgs e)
     {
-        _havsLinearisationDataChanged = true;
+        _hasLinearisationDataChanged = true;
         Utilities.UncachePage(this);
     }
 }

@@ -252,13 +252,13 @@ namespace aldaRio
             }
             // SelectedItem is cast straight to EvneRexTab. The handler assumes a selection exists
             // when the mouse button is released.
-            if (Enum.TryParse(((EvneRexTab)menu.SelectedItem).ToString(), out EvneRexTab currportPage))
+            if (Enum.TryParse(((EvneRexTab)menu.SelectedItem).ToString(), out EvneRexTab selectedTab))
             {
                 var blockUICallback = new Action(() => BlockUI());
                 var unblockUICallback = new Action(() => UnblockUI());
                 var disconnectCallback = new Action(() => Disconnect(DisconnectReason.ManualDisconnect));
 
-                switch (currportPage)
+                switch (selectedTab)
                 {
                     case EvneRexTab.Info:
                         menuFrame.Navigate(Utilities.Navigate(new InfoPage(_evneRexAPI!)));
@@ -276,16 +276,16 @@ namespace aldaRio
                         // Maps the tab name to a zero-based channel, e.g. "CommandsCH3" split on
                         // "H" gives "3", minus 1 is channel index 2. This relies on the only "H"
                         // being the one in "CH".
-                        var ct = (ElectronicsChannel)(int.Parse(currportPage.ToString().Split("H")[1]) - 1);
-                        menuFrame.Navigate(Utilities.Navigate(new CommandsPage(_evneRexAPI!, blockUICallback, unblockUICallback, _debug, ct)));
+                        var commandsChannel = (ElectronicsChannel)(int.Parse(selectedTab.ToString().Split("H")[1]) - 1);
+                        menuFrame.Navigate(Utilities.Navigate(new CommandsPage(_evneRexAPI!, blockUICallback, unblockUICallback, _debug, commandsChannel)));
                         break;
 
                     case EvneRexTab.SettingsCH1:
                     case EvneRexTab.SettingsCH2:
                     case EvneRexTab.SettingsCH3:
                     case EvneRexTab.SettingsCH4:
-                        var ct2 = (ElectronicsChannel)(int.Parse(currportPage.ToString().Split("H")[1]) - 1);
-                        menuFrame.Navigate(Utilities.Navigate(new SettingsPage(_evneRexAPI!, blockUICallback, unblockUICallback, ct2)));
+                        var settingsChannel = (ElectronicsChannel)(int.Parse(selectedTab.ToString().Split("H")[1]) - 1);
+                        menuFrame.Navigate(Utilities.Navigate(new SettingsPage(_evneRexAPI!, blockUICallback, unblockUICallback, settingsChannel)));
                         break;
                     case EvneRexTab.Linearisation:
                         menuFrame.Navigate(Utilities.Navigate(new LinearisationPage(_evneRexAPI!)));
@@ -294,8 +294,8 @@ namespace aldaRio
                     case EvneRexTab.LinearisationCH2:
                     case EvneRexTab.LinearisationCH3:
                     case EvneRexTab.LinearisationCH4:
-                        var ct3 = (ElectronicsChannel)(int.Parse(currportPage.ToString().Split("H")[1]) - 1);
-                        menuFrame.Navigate(Utilities.Navigate(new LinearisationPage(_evneRexAPI!, ct3)));
+                        var linearisationChannel = (ElectronicsChannel)(int.Parse(selectedTab.ToString().Split("H")[1]) - 1);
+                        menuFrame.Navigate(Utilities.Navigate(new LinearisationPage(_evneRexAPI!, linearisationChannel)));
                         break;
                     case EvneRexTab.About:
                         menuFrame.Navigate(Utilities.Navigate(new AboutPage()));

@@ -12,7 +12,7 @@ namespace aldaRio
     internal class STLinkCommand : System.ComponentModel.INotifyPropertyChanged
     {
         public string Command;
-        public string Paramater;
+        public string Parameter;
         public List<string> ExpectedResponses;
 
         private int _lastResponseReceived = 0;
@@ -25,10 +25,10 @@ namespace aldaRio
         /// When a checkbox is given, its IsChecked is two-way bound to Enabled so the user can
         /// toggle the step.
         /// </summary>
-        public STLinkCommand(string command, List<string> expectedResponses, CheckBox cb, string parmater = "", bool isEnabled = true) 
+        public STLinkCommand(string command, List<string> expectedResponses, CheckBox cb, string parameter = "", bool isEnabled = true) 
         {
             Command = command;
-            Paramater = parmater;
+            Parameter = parameter;
             ExpectedResponses = expectedResponses;
 
             _isEnabled = isEnabled;
@@ -44,10 +44,10 @@ namespace aldaRio
                 cb.SetBinding(CheckBox.IsCheckedProperty, b);
             }
         }
-        public STLinkCommand(string command, List<string> expectedResponses, string parmater = "", bool isEnabled = true)
+        public STLinkCommand(string command, List<string> expectedResponses, string parameter = "", bool isEnabled = true)
         {
             Command = command;
-            Paramater = parmater;
+            Parameter = parameter;
             ExpectedResponses = expectedResponses;
             _isEnabled = isEnabled;
         }
@@ -57,7 +57,7 @@ namespace aldaRio
         /// </summary>
         public string GetCommand() 
         {
-            return Paramater == "" ? Command +" " : Command + " " + Paramater+" ";
+            return Parameter == "" ? Command +" " : Command + " " + Parameter+" ";
         }
 
         public bool Enabled

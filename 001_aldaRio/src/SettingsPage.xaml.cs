@@ -176,10 +176,10 @@ namespace aldaRio
                 // The Array setting is replaced as a whole with a new Setting rather than
                 // edited in place, in _settingsToSave too when it is ticked for saving. The new
                 // SelectedItem is the first value of the list.
-                Setting update2 = new Setting(_settingsObservable[index - update.Index].Name, valueList.ToArray(), _settings[FoundIndex].Tags, SettingCardinality.Array, valueList[0]);
+                Setting arraySetting = new Setting(_settingsObservable[index - update.Index].Name, valueList.ToArray(), _settings[FoundIndex].Tags, SettingCardinality.Array, valueList[0]);
                 int saveIndex = _settingsToSave.IndexOf(_settings[FoundIndex]);
-                if (saveIndex > -1) { _settingsToSave[saveIndex] = update2; }
-                _settings[FoundIndex] = update2;
+                if (saveIndex > -1) { _settingsToSave[saveIndex] = arraySetting; }
+                _settings[FoundIndex] = arraySetting;
             }
 
             // If a setting has changed, the buttons for the update and revert the settings get enabled,
@@ -222,13 +222,13 @@ namespace aldaRio
             // _settings.
             if (update.SettingCardinality != SettingCardinality.Dropdown)
             {
-                object[] uniqueValues = _initialSettings[FindIndex(uniqueID, _initialSettings)].Values;
-                object[] currerentValues = _settings[FindIndex(uniqueID, _settings)].Values;
+                object[] initialValues = _initialSettings[FindIndex(uniqueID, _initialSettings)].Values;
+                object[] currentValues = _settings[FindIndex(uniqueID, _settings)].Values;
 
-                for (int i = 0; i < uniqueValues.Count(); i++)
+                for (int i = 0; i < initialValues.Count(); i++)
                 {
-                    object initialValue = uniqueValues[i];
-                    object currentValue = currerentValues[i];
+                    object initialValue = initialValues[i];
+                    object currentValue = currentValues[i];
                     
                     // Whether a value is compared as a double is decided only by the type of the
                     // initial value. The current value is then cast to double, so it must already
@@ -252,12 +252,12 @@ namespace aldaRio
             else
             {
                 var selectedObject = _initialSettings[FindIndex(uniqueID, _initialSettings)].SelectedItem;
-                var update2Value = update.SelectedItem;
+                var updatedValue = update.SelectedItem;
 
                 // Doubles are compared through Utilities.AreDoubleEqual. Any other type is
                 // compared by its string form, because a selected item may arrive as a different
                 // object than the stored one.
-                return selectedObject is double dObj ? Utilities.AreDoubleEqual(dObj, (double)update2Value) : selectedObject.ToString() == update2Value.ToString();
+                return selectedObject is double dObj ? Utilities.AreDoubleEqual(dObj, (double)updatedValue) : selectedObject.ToString() == updatedValue.ToString();
             }
         }
 

@@ -72,28 +72,28 @@ namespace aldaRio
         /// Splits on '_' and shows the second part in brackets, e.g. "gainValue_ch1" gives "Gain
         /// Value [ch1]"; parts beyond the second are dropped.
         /// </summary>
-        public static string FormatNames(string name2)
+        public static string FormatNames(string name)
         {
-            string name1 = "";
-            string name3 = "";
+            string baseName = "";
+            string suffix = "";
 
-            string[] split = name2.Split("_");
+            string[] split = name.Split("_");
             if (split.Length > 1)
             {
-                name1 = split[0];
-                name3 = split[1];
+                baseName = split[0];
+                suffix = split[1];
             }
             else if (split.Length == 1)
             {
-                name1 = split[0];
+                baseName = split[0];
             }
-            string n1 = FormatCamelCase(name1);
+            string formattedName = FormatCamelCase(baseName);
             // Suffixes of three characters or fewer are kept as written.
-            if (name3.Length > 3)
+            if (suffix.Length > 3)
             {
-                name3 = FormatCamelCase(name3);
+                suffix = FormatCamelCase(suffix);
             }
-            return name3 != "" ? n1 + " [" + name3 + "]" : n1;
+            return suffix != "" ? formattedName + " [" + suffix + "]" : formattedName;
         }
 
         public static bool IsNumber(char c)
@@ -213,10 +213,10 @@ namespace aldaRio
         /// </summary>
         public static bool CheckSerialPortsStatic()
         {
-            string[] pns = SerialPort.GetPortNames();
-            if (PreviousPorts == null || !pns.SequenceEqual(PreviousPorts))
+            string[] portNames = SerialPort.GetPortNames();
+            if (PreviousPorts == null || !portNames.SequenceEqual(PreviousPorts))
             {
-                PreviousPorts = pns;
+                PreviousPorts = portNames;
                 return true;
             }
 
@@ -313,9 +313,9 @@ namespace aldaRio
                 {
                     if(pageToNavigateTo is IChannelBasedPage channelBasedNavigationPage)
                     {
-                        if (page is IChannelBasedPage cBnavigationPage)
+                        if (page is IChannelBasedPage channelBasedCachedPage)
                         {
-                            if (!(channelBasedNavigationPage.channel == cBnavigationPage.channel)) continue;
+                            if (!(channelBasedNavigationPage.channel == channelBasedCachedPage.channel)) continue;
                         }
                     }
                     return page;
