@@ -19,7 +19,7 @@ public static class EvneRexAPI_ErrorHandler
         bool[] predicates,
         API_Error[] potentialErrors,
         bool consoleOutput = false,
-        [CallerFilePath] String fp = "",
+        [CallerFilePath] String filePath = "",
         [CallerMemberName] String memberName = "",
         [CallerLineNumber] int lineNumber = 0
     )
@@ -41,7 +41,7 @@ public static class EvneRexAPI_ErrorHandler
         {
             LoggerService.LogError(
                 EvneRexAPI_ErrorHandler.GetDescription(error),
-                System.IO.Path.GetFileNameWithoutExtension(fp),
+                System.IO.Path.GetFileNameWithoutExtension(filePath),
                 consoleOutput,
                 memberName,
                 lineNumber
@@ -55,7 +55,7 @@ public static class EvneRexAPI_ErrorHandler
         API_Error[] potentialErrors,
         out API_Error error,
         bool consoleOutput = false,
-        [CallerFilePath] String fp = "",
+        [CallerFilePath] String filePath = "",
         [CallerMemberName] String memberName = "",
         [CallerLineNumber] int lineNumber = 0
     )
@@ -64,7 +64,7 @@ public static class EvneRexAPI_ErrorHandler
             predicates,
             potentialErrors,
             consoleOutput,
-            fp,
+            filePath,
             memberName,
             lineNumber
         );

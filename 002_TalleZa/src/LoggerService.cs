@@ -35,13 +35,13 @@ namespace TalleZa
         }
 
         /// <summary>
-        /// The caller's file path comes in through fp, so className is the file name without its
-        /// extension. The method name mn is captured but never logged.
+        /// The caller's file path comes in through filePath, so className is the file name without
+        /// its extension. The method name memberName is captured but never logged.
         /// </summary>
-        public static void LogError(string message, [CallerFilePath] string fp = "",  bool consoleOutput = false, [CallerMemberName] string mn = "", [CallerLineNumber] int lineNumber = 0)
+        public static void LogError(string message, [CallerFilePath] string filePath = "",  bool consoleOutput = false, [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = 0)
         {
             
-            string className = System.IO.Path.GetFileNameWithoutExtension(fp);
+            string className = System.IO.Path.GetFileNameWithoutExtension(filePath);
             // Log additional information about the class and method
             LogMessage(LogLevel.Error, message, consoleOutput, className, lineNumber);
         }
@@ -50,10 +50,10 @@ namespace TalleZa
         /// With consoleOutput set, the message goes only to the console and skips the Serilog
         /// logger.
         /// </summary>
-        public static void LogMessage(LogLevel logLevel, string message, bool consoleOutput = false, [CallerFilePath] string fp = "", [CallerLineNumber] int lineNumber = 0)
+        public static void LogMessage(LogLevel logLevel, string message, bool consoleOutput = false, [CallerFilePath] string filePath = "", [CallerLineNumber] int lineNumber = 0)
         {
             // Log additional information about the class and method
-            string className = System.IO.Path.GetFileNameWithoutExtension(fp);
+            string className = System.IO.Path.GetFileNameWithoutExtension(filePath);
             string fullMessage = message + " - line " + lineNumber.ToString() + " in class " + className;
             if (consoleOutput)
             {
